@@ -4,8 +4,6 @@
  */
 using System;
 using System.Windows.Interop;
-using WIN32;
-using OLEDocuments;
 using System.Windows;
 using System.Runtime.InteropServices;
 using System.Windows.Media.Animation;

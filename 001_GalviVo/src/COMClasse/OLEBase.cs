@@ -4,7 +4,6 @@ using System.Windows;
 using System.Runtime.InteropServices;
 using System.Windows.Media.Animation;
 using System.Windows.Controls;
-using OLEDocuments;
 namespace COMClasse
 {
     #region Enumerations

@@ -6,7 +6,6 @@ using COMClasse;
 using Microsoft.Win32;
 using System.Linq;
 using Tarcer;
-using EasyDocumentCreator.SNS.Properties;
 using EasyDocumentCreator.SNS.Logger;
 using System.Reflection;
 
@@ -444,7 +443,7 @@ namespace GalviVo
         {
             String text = "";
 
-            if (pCmdText.ToInt32() != 0)
+            if (pCmdText != IntPtr.Zero)
             {
                 OLECMDTEXT cmdText = (OLECMDTEXT)Marshal.PtrToStructure(pCmdText, typeof(OLECMDTEXT));
                 if (cCmds != 1 ||

@@ -3,7 +3,6 @@ using System.Text;
 using System.Management;
 using Microsoft.Win32;
 using System;
-using Utils.Logger;
 using COMClasse;
 namespace GalviVo
 {

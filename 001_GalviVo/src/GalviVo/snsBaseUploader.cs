@@ -6,7 +6,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.IO;
 using System.Threading;
-using EdcWin7Theme;
 using System.Reflection;
 
 namespace GalviVo
