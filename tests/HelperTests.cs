@@ -70,6 +70,16 @@ namespace GalviVo.Tests
         }
 
         [Fact]
+        public void ServiceHostsAnswerOnThisMachine()
+        {
+            Assert.True(HttpAPILayer.IsConnectionAvailable("www.facebook.com"));
+            Assert.True(HttpAPILayer.IsConnectionAccessible("www.facebook.com"));
+            Assert.True(HttpAPILayer.IsConnectionAccessible("https://drive.google.com/"));
+            Assert.False(HttpAPILayer.IsConnectionAvailable("www.unknown.invalid"));
+            Assert.Null(HttpAPILayer.CallFunctionGetSync("https://www.evernote.com/unknown", "a=1"));
+        }
+
+        [Fact]
         public void IniValuesAreReadFromTheWindowsFolder()
         {
             File.WriteAllText(Path.Combine(Environment.GetEnvironmentVariable("WINDIR"), "GalviVoLogger.ini"),

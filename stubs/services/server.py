@@ -1,0 +1,70 @@
+#!/usr/bin/env python3
+"""Stand-in for the web services' servers (Flickr, Facebook, Evernote, Twitter, Google), which this
+machine cannot reach. The run wrapper points their host names at 127.0.0.1 and starts this server
+on ports 80 and 443 (TLS with the wrapper's certificate). It keeps what the services keep in the
+folder $EDC_SERVICES_DIR, which the client-library stand-ins in stubs/ use too.
+Usage: server.py CERT KEY
+"""
+import http.server, os, ssl, sys, threading
+
+STATE = os.environ.get("EDC_SERVICES_DIR", ".")
+
+
+class Service(http.server.BaseHTTPRequestHandler):
+    protocol_version = "HTTP/1.1"
+
+    def answer(self, status, body=b"", headers=None):
+        if isinstance(body, str):
+            body = body.encode()
+        self.send_response(status)
+        for name, value in (headers or {}).items():
+            self.send_header(name, value)
+        self.send_header("Content-Length", str(len(body)))
+        self.end_headers()
+        self.wfile.write(body)
+
+    def host(self):
+        return self.headers.get("Host", "").split(":")[0]
+
+    def body(self):
+        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+
+    def route(self, method):
+        path = self.path.split("?")[0]
+        handler = ROUTES.get((method, self.host(), path)) or ROUTES.get((method, "*", path))
+        if handler is None:
+            self.answer(404, "not found")
+        else:
+            handler(self)
+
+    def do_GET(self):
+        self.route("GET")
+
+    def do_POST(self):
+        self.route("POST")
+
+    def do_PUT(self):
+        self.route("PUT")
+
+    def log_message(self, format, *args):
+        sys.stderr.write("services: %s %s\n" % (self.host(), format % args))
+
+
+ROUTES = {("GET", "*", "/"): lambda request: request.answer(200, "<html>%s</html>" % request.host(),
+                                                             {"Content-Type": "text/html"})}
+
+
+def serve(port, context=None):
+    server = http.server.ThreadingHTTPServer(("127.0.0.1", port), Service)
+    if context is not None:
+        server.socket = context.wrap_socket(server.socket, server_side=True)
+    threading.Thread(target=server.serve_forever, daemon=True).start()
+
+
+if __name__ == "__main__":
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(sys.argv[1], sys.argv[2])
+    os.makedirs(STATE, exist_ok=True)
+    serve(80)
+    serve(443, context)
+    threading.Event().wait()
