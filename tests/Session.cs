@@ -22,6 +22,7 @@ namespace GalviVo.Tests
         public readonly CGalviVo Sender = new CGalviVo();
         public readonly HostForm Window;
         public readonly HostBag Bag;
+        public readonly System.Collections.Generic.List<object> Scales = new System.Collections.Generic.List<object>();
 
         public Session(string share, params string[] files)
         {
@@ -29,6 +30,7 @@ namespace GalviVo.Tests
             Window.Show();
             System.Windows.Forms.Application.DoEvents();
             Sender.SetSite(Window.HostSite);
+            Window.HostSite.Changed += (property, value) => { if (property == CGalviVo.EDCPR_BASE_SCALE) lock (Scales) Scales.Add(value); };
             Bag = new HostBag(share, files);
             Sender.Load(Bag, null);
         }
@@ -53,6 +55,36 @@ namespace GalviVo.Tests
             WebBrowser browser = (WebBrowser)UploadWindow.Controls[0];
             typeof(WebBrowser).GetMethod("OnNavigated", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(browser, new object[] { new WebBrowserNavigatedEventArgs(new Uri(url)) });
+        }
+
+        /// <summary>
+        /// Where the service sends the browser from one of its pages, as after the user agrees.
+        /// </summary>
+        public static string Redirect(string url)
+        {
+            System.Net.HttpWebRequest request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(url);
+            request.AllowAutoRedirect = false;
+            using (System.Net.WebResponse response = request.GetResponse())
+                return response.Headers["Location"];
+        }
+
+        public bool CanUpload()
+        {
+            uint flags;
+            string text;
+            Program.QueryStatus(Sender, CGalviVo.EDCID_BASE_FUNC3, COMClasse.OLECMDTEXTF.OLECMDTEXTF_NONE, 0, out flags, out text);
+            return (flags & COMClasse.OLECMDF.OLECMDF_ENABLED) != 0;
+        }
+
+        public void Exec(uint command)
+        {
+            Guid group = Guid.Empty;
+            Sender.Exec(ref group, command, 0, IntPtr.Zero, IntPtr.Zero);
+        }
+
+        public string Toast
+        {
+            get { object toast; lock (Bag.Values) Bag.Values.TryGetValue(CGalviVo.EDCPR_SCAN_TOAST_MSG, out toast); return (string)toast; }
         }
 
         /// <summary>

@@ -5,7 +5,8 @@ on ports 80 and 443 (TLS with the wrapper's certificate). It keeps what the serv
 folder $EDC_SERVICES_DIR, which the client-library stand-ins in stubs/ use too.
 Usage: server.py CERT KEY
 """
-import http.server, os, ssl, sys, threading
+import http.server, os, ssl, sys, threading, uuid
+from urllib.parse import parse_qs, urlsplit
 
 STATE = os.environ.get("EDC_SERVICES_DIR", ".")
 
@@ -28,6 +29,9 @@ class Service(http.server.BaseHTTPRequestHandler):
 
     def body(self):
         return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+
+    def query(self):
+        return {name: values[0] for name, values in parse_qs(urlsplit(self.path).query).items()}
 
     def route(self, method):
         path = self.path.split("?")[0]
@@ -52,6 +56,17 @@ class Service(http.server.BaseHTTPRequestHandler):
 
 ROUTES = {("GET", "*", "/"): lambda request: request.answer(200, "<html>%s</html>" % request.host(),
                                                              {"Content-Type": "text/html"})}
+
+
+def facebook_dialog(request):
+    """The user signs in and agrees: a new user with its token, given to the redirect URI."""
+    token = uuid.uuid4().hex
+    os.makedirs(os.path.join(STATE, "facebook", token))
+    location = "%s#access_token=%s&expires_in=3600" % (request.query()["redirect_uri"], token)
+    request.answer(302, "", {"Location": location})
+
+
+ROUTES[("GET", "www.facebook.com", "/dialog/oauth")] = facebook_dialog
 
 
 def serve(port, context=None):
