@@ -11,18 +11,6 @@ namespace GalviVo.Tests
     {
         const string Dialog = "https://www.facebook.com/dialog/oauth?client_id=YOUR_FACEBOOK_APP_ID&redirect_uri=https://www.edc-redirect.example/edc&scope=user_photos,publish_stream,user_website,publish_actions&response_type=token";
 
-        static string[] Images(int count)
-        {
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return Enumerable.Range(1, count).Select(i =>
-            {
-                string file = Path.Combine(folder, "image" + i + ".png");
-                new System.Drawing.Bitmap(4, 4).Save(file, System.Drawing.Imaging.ImageFormat.Png);
-                return file;
-            }).ToArray();
-        }
-
         /// <summary>
         /// Signs in through the service's dialog; the browser then reaches the album the plug-in
         /// opens. Returns the user's token.
@@ -65,7 +53,7 @@ namespace GalviVo.Tests
         [Fact]
         public void SignInThenUploadBothFilesIntoDefaultAlbum()
         {
-            using (Session session = new Session("Facebook", Images(2)))
+            using (Session session = new Session("Facebook", Session.Images(2)))
             {
                 string token = SignIn(session);
                 string album = Directory.GetDirectories(Account(token)).Single();
@@ -83,7 +71,7 @@ namespace GalviVo.Tests
         [Fact]
         public void AlbumBrowsedIntoIsTheTargetAndLogoutEndsUpload()
         {
-            using (Session session = new Session("Facebook", Images(1)))
+            using (Session session = new Session("Facebook", Session.Images(1)))
             {
                 string token = SignIn(session);
                 string trip = new Facebook.FacebookAPI(token).Post("/me/albums", new System.Collections.Generic.Dictionary<string, string> { { "name", "Trip" } }).Dictionary["id"].String;
@@ -101,7 +89,7 @@ namespace GalviVo.Tests
         [Fact]
         public void StopDuringBatchDeletesThePhotoThatArrived()
         {
-            using (Session session = new Session("Facebook", Images(2)))
+            using (Session session = new Session("Facebook", Session.Images(2)))
             {
                 string token = SignIn(session);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
@@ -117,7 +105,7 @@ namespace GalviVo.Tests
         [Fact]
         public void FailedPostIsReportedInTheHostDialog()
         {
-            using (Session session = new Session("Facebook", Images(1)))
+            using (Session session = new Session("Facebook", Session.Images(1)))
             {
                 string token = SignIn(session);
                 Directory.Delete(Account(token), true);

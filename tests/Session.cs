@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -101,6 +102,32 @@ namespace GalviVo.Tests
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        public static string[] Images(int count)
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string[] files = new string[count];
+            for (int i = 0; i < count; i++)
+            {
+                files[i] = Path.Combine(folder, "image" + (i + 1) + ".png");
+                new System.Drawing.Bitmap(4, 4).Save(files[i], System.Drawing.Imaging.ImageFormat.Png);
+            }
+            return files;
+        }
+
+        /// <summary>
+        /// The folder in which the services' stand-in keeps one service's data.
+        /// </summary>
+        public static string Service(string name)
+        {
+            return Path.Combine(Environment.GetEnvironmentVariable("EDC_SERVICES_DIR"), name);
+        }
+
+        public static string Newest(string folder, string pattern = "*")
+        {
+            return new DirectoryInfo(folder).GetFileSystemInfos(pattern).OrderBy(f => f.CreationTimeUtc).Last().FullName;
         }
 
         public static string Printed(Action action)

@@ -66,7 +66,21 @@ def facebook_dialog(request):
     request.answer(302, "", {"Location": location})
 
 
+def flickr_authorize(request):
+    """The user authorises a request token: the verifier is kept with it and given to its callback."""
+    path = os.path.join(STATE, "flickr", "requests", os.path.basename(request.query().get("oauth_token", "")))
+    if not os.path.isfile(path):
+        return request.answer(400, "oauth_problem=token_rejected")
+    callback = open(path).read().splitlines()[0]
+    verifier = uuid.uuid4().hex
+    with open(path, "w") as f:
+        f.write("%s\n%s\n" % (callback, verifier))
+    location = "%s?oauth_token=%s&oauth_verifier=%s" % (callback, request.query()["oauth_token"], verifier)
+    request.answer(302, "", {"Location": location})
+
+
 ROUTES[("GET", "www.facebook.com", "/dialog/oauth")] = facebook_dialog
+ROUTES[("GET", "www.flickr.com", "/services/oauth/authorize")] = flickr_authorize
 
 
 def serve(port, context=None):

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows.Forms; // WebBrowser
 using GalviVo;            // Messages from EDC
 using EasyDocumentCreator.SNS;
+using Logger = EasyDocumentCreator.SNS.Logger;
 using FlickrNet;
 using FlickrNet.Exceptions;
 
@@ -105,7 +106,7 @@ namespace aldaVel
         {
 			// Flikr.net API does not support cancelling current uploading process
 			// unless cancelling by DELETE method for uploaded photo
-			if (m_Flickr != null)
+			if (m_Flickr != null && !isWellFinished)
 			{
 				// Only a flag is set. The upload thread keeps running, and its callback deletes
 				// the photo.

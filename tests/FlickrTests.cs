@@ -1,0 +1,80 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace GalviVo.Tests
+{
+    public class FlickrTests
+    {
+        /// <summary>
+        /// The user authorises the request token the plug-in got at the service; the browser
+        /// reaches the callback. Returns the signed-in user's folder at the service.
+        /// </summary>
+        static string SignIn(Session session)
+        {
+            Assert.True(Session.Pump(() => !session.UploadWindow.UseWaitCursor));
+            string token = Path.GetFileName(Session.Newest(Path.Combine(Session.Service("flickr"), "requests")));
+            session.Navigate(Session.Redirect("https://www.flickr.com/services/oauth/authorize?oauth_token=" + token + "&perms=delete"));
+            return Session.Newest(Path.Combine(Session.Service("flickr"), "users"));
+        }
+
+        [Fact]
+        public void SignInThenUploadTwoImages()
+        {
+            using (Session session = new Session("Flickr", Session.Images(2)))
+            {
+                string user = SignIn(session);
+                Assert.True(session.CanUpload());
+                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                Assert.True(Session.Pump(() => session.Toast != null));
+                Assert.Equal("The content was uploaded successfully.", session.Toast);
+                Assert.Equal(2, Directory.GetFiles(user).Length);
+                Assert.Equal(new object[] { 50u, 100u }, session.Scales.Where(s => s is uint).ToArray());
+            }
+        }
+
+        [Fact]
+        public void StopDuringBatchDeletesThePhotoThatArrived()
+        {
+            using (Session session = new Session("Flickr", Session.Images(2)))
+            {
+                string user = SignIn(session);
+                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                session.Exec(CGalviVo.EDCID_BASE_FUNC1);
+                Assert.True(Session.Pump(() => session.Scales.Contains(100u)));
+                Assert.Empty(Directory.GetFiles(user));
+                Assert.Equal("The content upload was cancelled by the user.", session.Toast);
+            }
+        }
+
+        [Fact]
+        public void RejectedFilesAndLogout()
+        {
+            string text = Path.ChangeExtension(Session.Images(1)[0], ".jpg"), empty = text + ".png";
+            File.WriteAllText(text, "not an image");
+            File.WriteAllText(empty, "");
+            using (Session session = new Session("Flickr", text))
+            {
+                SignIn(session);
+                string printed = Session.Printed(() =>
+                {
+                    session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                    Session.Pump(() => false, 1500);
+                });
+                Assert.Equal("EDC dialog [Flickr:] Invalid image format.", printed.Trim());
+
+                session.Navigate("https://www.flickr.com/logout.gne");
+                Assert.False(session.CanUpload());
+            }
+            using (Session session = new Session("Flickr", empty))
+            {
+                SignIn(session);
+                Assert.Equal("", Session.Printed(() =>
+                {
+                    session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                    Session.Pump(() => false, 1500);
+                }));
+            }
+        }
+    }
+}
