@@ -6,24 +6,12 @@ namespace GalviVo.Tests
 {
     public class FlickrTests
     {
-        /// <summary>
-        /// The user authorises the request token the plug-in got at the service; the browser
-        /// reaches the callback. Returns the signed-in user's folder at the service.
-        /// </summary>
-        static string SignIn(Session session)
-        {
-            Assert.True(Session.Pump(() => !session.UploadWindow.UseWaitCursor));
-            string token = Path.GetFileName(Session.Newest(Path.Combine(Session.Service("flickr"), "requests")));
-            session.Navigate(Session.Redirect("https://www.flickr.com/services/oauth/authorize?oauth_token=" + token + "&perms=delete"));
-            return Session.Newest(Path.Combine(Session.Service("flickr"), "users"));
-        }
-
         [Fact]
         public void SignInThenUploadTwoImages()
         {
             using (Session session = new Session("Flickr", Session.Images(2)))
             {
-                string user = SignIn(session);
+                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
                 Assert.True(session.CanUpload());
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
                 Assert.True(Session.Pump(() => session.Toast != null));
@@ -38,7 +26,7 @@ namespace GalviVo.Tests
         {
             using (Session session = new Session("Flickr", Session.Images(2)))
             {
-                string user = SignIn(session);
+                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC1);
                 Assert.True(Session.Pump(() => session.Scales.Contains(100u)));
@@ -55,7 +43,7 @@ namespace GalviVo.Tests
             File.WriteAllText(empty, "");
             using (Session session = new Session("Flickr", text))
             {
-                SignIn(session);
+                session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
                 string printed = Session.Printed(() =>
                 {
                     session.Exec(CGalviVo.EDCID_BASE_FUNC3);
@@ -68,7 +56,7 @@ namespace GalviVo.Tests
             }
             using (Session session = new Session("Flickr", empty))
             {
-                SignIn(session);
+                session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
                 Assert.Equal("", Session.Printed(() =>
                 {
                     session.Exec(CGalviVo.EDCID_BASE_FUNC3);

@@ -130,6 +130,18 @@ namespace GalviVo.Tests
             return new DirectoryInfo(folder).GetFileSystemInfos(pattern).OrderBy(f => f.CreationTimeUtc).Last().FullName;
         }
 
+        /// <summary>
+        /// The user authorises the request token the plug-in got from an OAuth 1 service, at its
+        /// authorisation page; the browser reaches the callback. Returns the user's folder at the service.
+        /// </summary>
+        public string AuthorizeRequestToken(string service, string authorizePage)
+        {
+            Assert.True(Pump(() => !UploadWindow.UseWaitCursor));
+            string token = Path.GetFileName(Newest(Path.Combine(Service(service), "requests")));
+            Navigate(Redirect(authorizePage + token));
+            return Newest(Path.Combine(Service(service), "users"));
+        }
+
         public static string Printed(Action action)
         {
             TextWriter console = Console.Out;

@@ -66,21 +66,26 @@ def facebook_dialog(request):
     request.answer(302, "", {"Location": location})
 
 
-def flickr_authorize(request):
-    """The user authorises a request token: the verifier is kept with it and given to its callback."""
-    path = os.path.join(STATE, "flickr", "requests", os.path.basename(request.query().get("oauth_token", "")))
-    if not os.path.isfile(path):
-        return request.answer(400, "oauth_problem=token_rejected")
-    callback = open(path).read().splitlines()[0]
-    verifier = uuid.uuid4().hex
-    with open(path, "w") as f:
-        f.write("%s\n%s\n" % (callback, verifier))
-    location = "%s?oauth_token=%s&oauth_verifier=%s" % (callback, request.query()["oauth_token"], verifier)
-    request.answer(302, "", {"Location": location})
+def oauth_authorize(service):
+    """The user authorises a request token of the service: the verifier is kept with the token
+    (in the folder the service's client-library stand-in keeps it) and given to its callback."""
+    def authorize(request):
+        token = request.query().get("oauth_token", "")
+        path = os.path.join(STATE, service, "requests", os.path.basename(token))
+        if not token or not os.path.isfile(path):
+            return request.answer(400, "oauth_problem=token_rejected")
+        callback = open(path).read().splitlines()[0]
+        verifier = uuid.uuid4().hex
+        with open(path, "w") as f:
+            f.write("%s\n%s\n" % (callback, verifier))
+        location = "%s?oauth_token=%s&oauth_verifier=%s" % (callback, token, verifier)
+        request.answer(302, "", {"Location": location})
+    return authorize
 
 
 ROUTES[("GET", "www.facebook.com", "/dialog/oauth")] = facebook_dialog
-ROUTES[("GET", "www.flickr.com", "/services/oauth/authorize")] = flickr_authorize
+ROUTES[("GET", "www.flickr.com", "/services/oauth/authorize")] = oauth_authorize("flickr")
+ROUTES[("GET", "api.twitter.com", "/oauth/authorize")] = oauth_authorize("twitter")
 
 
 def serve(port, context=None):

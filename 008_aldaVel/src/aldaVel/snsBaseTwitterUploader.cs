@@ -6,7 +6,6 @@ using EasyDocumentCreator.SNS.Logger;
 using Spring.Social.Twitter.Api;
 using Spring.Social.OAuth1;
 using Spring.Social.Twitter.Connect;
-using Spring.Social.Twitter.Api.Impl;
 using Spring.IO;
 
 namespace aldaVel

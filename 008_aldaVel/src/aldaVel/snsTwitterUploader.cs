@@ -12,8 +12,6 @@ using Spring.IO;
 using Spring.Social.Twitter.Api;
 using Spring.Social.OAuth1;
 using Spring.Social.Twitter.Connect;
-using Spring.Social.Twitter.Api.Impl;
-using Spring.Http;
 
 namespace aldaVel
 {
