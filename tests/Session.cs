@@ -134,12 +134,12 @@ namespace GalviVo.Tests
         /// The user authorises the request token the plug-in got from an OAuth 1 service, at its
         /// authorisation page; the browser reaches the callback. Returns the user's folder at the service.
         /// </summary>
-        public string AuthorizeRequestToken(string service, string authorizePage)
+        public string AuthorizeRequestToken(string service, string authorizePage, string users = "users")
         {
             Assert.True(Pump(() => !UploadWindow.UseWaitCursor));
             string token = Path.GetFileName(Newest(Path.Combine(Service(service), "requests")));
             Navigate(Redirect(authorizePage + token));
-            return Newest(Path.Combine(Service(service), "users"));
+            return Newest(Path.Combine(Service(service), users));
         }
 
         public static string Printed(Action action)

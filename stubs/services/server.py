@@ -6,7 +6,7 @@ folder $EDC_SERVICES_DIR, which the client-library stand-ins in stubs/ use too.
 Usage: server.py CERT KEY
 """
 import http.server, os, ssl, sys, threading, uuid
-from urllib.parse import parse_qs, urlsplit
+from urllib.parse import parse_qs, quote, urlsplit
 
 STATE = os.environ.get("EDC_SERVICES_DIR", ".")
 
@@ -83,6 +83,32 @@ def oauth_authorize(service):
     return authorize
 
 
+EVERNOTE_NOTE_STORE = "/shard/s1/notestore"
+
+
+def evernote_oauth(request):
+    """Temporary credentials for a callback, or, for an authorised one and its verifier, the
+    access token and the URL of the note store that keeps the user."""
+    query = request.query()
+    requests = os.path.join(STATE, "evernote", "requests")
+    if "oauth_callback" in query:
+        token = uuid.uuid4().hex
+        os.makedirs(requests, exist_ok=True)
+        with open(os.path.join(requests, token), "w") as f:
+            f.write(query["oauth_callback"] + "\n")
+        return request.answer(200, "oauth_token=%s&oauth_token_secret=&oauth_callback_confirmed=true" % token)
+    path = os.path.join(requests, os.path.basename(query.get("oauth_token", "")))
+    if not os.path.isfile(path) or open(path).read().splitlines()[1:2] != [query.get("oauth_verifier")]:
+        return request.answer(401, "oauth_problem=token_rejected")
+    os.remove(path)
+    access = "S=s1:U=1:E=%s" % uuid.uuid4().hex
+    os.makedirs(os.path.join(STATE, "evernote", EVERNOTE_NOTE_STORE.strip("/"), access))
+    request.answer(200, "oauth_token=%s&oauth_token_secret=&edam_shard=s1&edam_userId=1&edam_noteStoreUrl=%s" % (
+        quote(access, safe=""), quote("https://www.evernote.com" + EVERNOTE_NOTE_STORE, safe="")))
+
+
+ROUTES[("GET", "www.evernote.com", "/oauth")] = evernote_oauth
+ROUTES[("GET", "www.evernote.com", "/OAuth.action")] = oauth_authorize("evernote")
 ROUTES[("GET", "www.facebook.com", "/dialog/oauth")] = facebook_dialog
 ROUTES[("GET", "www.flickr.com", "/services/oauth/authorize")] = oauth_authorize("flickr")
 ROUTES[("GET", "api.twitter.com", "/oauth/authorize")] = oauth_authorize("twitter")
