@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Reflection; 
 using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Web;
 using System.Windows.Forms;
 using EasyDocumentCreator.SNS.Logger;
 using GalviVo;

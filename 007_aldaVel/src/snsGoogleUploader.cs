@@ -8,7 +8,6 @@ using GalviVo;
 
 using Google.GData.Client;
 using Google.GData.Documents;
-using Google.GData.Extensions;
 using EDC.Google.GData.Client.ResumableUpload;
 
 using System.Drawing;
@@ -43,8 +42,9 @@ namespace aldaVel
             // network error, so IsUploadAvailable stays false.
             if (false == HttpAPILayer.IsConnectionAccessible(googleDocs))
             {
+                uploadBrowser = browser; m_send = send;
                 NavigateTo(googleDocs);
-                this.m_loggingState = LoginStatus.LOGIN_NETWORK_ERROR;
+                this.m_loggingState = LoginStatus.DICONNECTED;
                 m_send.Refresh();
                 LOG.Debug("{0} Connection is not available", GetCompleteFunctionName(System.Reflection.MethodInfo.GetCurrentMethod()));
                 return;
@@ -62,7 +62,7 @@ namespace aldaVel
         public override bool IsUploadAvailable()
         {
             // Uploading needs auth data, at least one file and a successful login.
-            return ((m_googleAuthData != null) && (m_sFiles.Length != 0) && (m_loggingState == LoginStatus.LOGIN_SUCCESS));
+            return ((m_googleAuthData != null) && (m_sFiles.Length != 0) && (m_loggingState == LoginStatus.LOGGED_ID));
         }
 
         public override void CancelUpload(bool isWellFinished)
@@ -215,7 +215,7 @@ namespace aldaVel
                         m_googleoauthparams = null;
                         m_GoogleDocsService = null;
 
-                        m_loggingState = LoginStatus.LOGIN_NETWORK_ERROR;
+                        m_loggingState = LoginStatus.DICONNECTED;
                         NavigateToBlank();
                         m_send.Refresh();
 

@@ -5,7 +5,7 @@ on ports 80 and 443 (TLS with the wrapper's certificate). It keeps what the serv
 folder $EDC_SERVICES_DIR, which the client-library stand-ins in stubs/ use too.
 Usage: server.py CERT KEY
 """
-import http.server, os, ssl, sys, threading, uuid
+import http.server, json, os, ssl, sys, threading, uuid
 from urllib.parse import parse_qs, quote, urlsplit
 
 STATE = os.environ.get("EDC_SERVICES_DIR", ".")
@@ -33,9 +33,16 @@ class Service(http.server.BaseHTTPRequestHandler):
     def query(self):
         return {name: values[0] for name, values in parse_qs(urlsplit(self.path).query).items()}
 
+    def form(self):
+        return {name: values[0] for name, values in parse_qs(self.body().decode()).items()}
+
     def route(self, method):
-        path = self.path.split("?")[0]
-        handler = ROUTES.get((method, self.host(), path)) or ROUTES.get((method, "*", path))
+        """The handler of the path, else of the longest path above it on the host."""
+        parts = self.path.split("?")[0].split("/")
+        handler = ROUTES.get((method, "*", "/".join(parts)))
+        while handler is None and len(parts) > 1:
+            handler = ROUTES.get((method, self.host(), "/".join(parts)))
+            parts.pop()
         if handler is None:
             self.answer(404, "not found")
         else:
@@ -107,6 +114,91 @@ def evernote_oauth(request):
         quote(access, safe=""), quote("https://www.evernote.com" + EVERNOTE_NOTE_STORE, safe="")))
 
 
+def google_path(*parts):
+    return os.path.join(STATE, "google", *[os.path.basename(part) for part in parts])
+
+
+def google_keep(folder, name, value):
+    os.makedirs(google_path(folder), exist_ok=True)
+    with open(google_path(folder, name), "w") as f:
+        f.write(value)
+
+
+def google_read(folder, name):
+    path = google_path(folder, name or "-")
+    return open(path).read() if os.path.isfile(path) else None
+
+
+def google_consent(request):
+    """The user signs in and agrees: a new user, and a code for it given to the redirect URI."""
+    user, code = uuid.uuid4().hex, uuid.uuid4().hex
+    os.makedirs(google_path("users", user))
+    google_keep("codes", code, user)
+    request.answer(302, "", {"Location": "%s?code=%s" % (request.query()["redirect_uri"], code)})
+
+
+def google_token(request):
+    """The token endpoint: authorization_code and refresh_token grants, answered as JSON."""
+    form = request.form()
+    answer = {"token_type": "Bearer", "expires_in": 3600}
+    if form.get("grant_type") == "authorization_code":
+        user = google_read("codes", form.get("code"))
+        if user:
+            os.remove(google_path("codes", form["code"]))
+            answer["refresh_token"] = uuid.uuid4().hex
+            google_keep("refresh", answer["refresh_token"], user)
+    else:
+        user = google_read("refresh", form.get("refresh_token"))
+    if not user:
+        return request.answer(400, json.dumps({"error": "invalid_grant"}), {"Content-Type": "application/json"})
+    answer["access_token"] = uuid.uuid4().hex
+    google_keep("tokens", answer["access_token"], user)
+    request.answer(200, json.dumps(answer), {"Content-Type": "application/json"})
+
+
+def google_user(request):
+    token = request.headers.get("Authorization", "").split(",")[0].replace("Bearer ", "").strip()
+    return google_read("tokens", token)
+
+
+def drive_start(request):
+    """Opens a resumable upload session, into the root or the folder of the path (folder%3AID)."""
+    user = google_user(request)
+    if not user:
+        return request.answer(401, "Invalid Credentials")
+    path = request.path.split("?")[0]
+    folder = path.split("folder%3A")[1].split("/")[0] if "folder%3A" in path else "root"
+    if folder != "root" and not os.path.isdir(google_path("users", user, "drive", folder)):
+        return request.answer(404, "File not found: " + folder)
+    session = uuid.uuid4().hex
+    title = json.loads(request.body() or b"{}").get("title") or request.headers.get("Slug", session)
+    google_keep("sessions", session, json.dumps({"user": user, "folder": folder, "title": title}))
+    location = "https://www.googleapis.com/upload/drive/v2/files?uploadType=resumable&upload_id=" + session
+    request.answer(200, "", {"Location": location})
+
+
+def drive_put(request):
+    """Takes a part of the file of an upload session; the last part files it in its folder."""
+    session = google_read("sessions", request.query().get("upload_id"))
+    if not session or google_user(request) != json.loads(session)["user"]:
+        return request.answer(404, "No such upload session")
+    session = json.loads(session)
+    data = google_path("sessions", request.query()["upload_id"] + ".data")
+    with open(data, "ab") as f:
+        f.write(request.body())
+    total = int(request.headers.get("Content-Range", "/0").split("/")[1])
+    if os.path.getsize(data) < total:
+        return request.answer(200, "")
+    folder = google_path("users", session["user"], "drive", session["folder"])
+    os.makedirs(folder, exist_ok=True)
+    os.replace(data, os.path.join(folder, os.path.basename(session["title"])))
+    request.answer(200, json.dumps({"title": session["title"]}), {"Content-Type": "application/json"})
+
+
+ROUTES[("GET", "accounts.google.com", "/o/oauth2/auth")] = google_consent
+ROUTES[("POST", "accounts.google.com", "/o/oauth2/token")] = google_token
+ROUTES[("POST", "www.googleapis.com", "/upload/drive/v2/files")] = drive_start
+ROUTES[("PUT", "www.googleapis.com", "/upload/drive/v2/files")] = drive_put
 ROUTES[("GET", "www.evernote.com", "/oauth")] = evernote_oauth
 ROUTES[("GET", "www.evernote.com", "/OAuth.action")] = oauth_authorize("evernote")
 ROUTES[("GET", "www.facebook.com", "/dialog/oauth")] = facebook_dialog

@@ -42,7 +42,7 @@ namespace snsPlugins
         public override bool IsUploadAvailable()
         {
             // All three are required: a token, at least one file and a signed-in state.
-            return (m_googleAuthData != null) && m_sFiles.Length > 0 && m_loggingState == LoginStatus.LoginStatusLOGGED;
+            return (m_googleAuthData != null) && m_sFiles.Length > 0 && m_loggingState == LoginStatus.LOGGED_ID;
         }
 
         public override void CancelUpload(bool isWellFinished)
@@ -73,7 +73,7 @@ namespace snsPlugins
         {
             // IndexOf equal to 0 means the URL starts with the callback address, so only the OAuth
             // redirect itself goes to the base handler.
-            int nFeatureLen = sUrl.IndexOf("http://callback.example/edc");
+            int nFeatureLen = sUrl.IndexOf("http://www.docsender.example/edc");
             EasyDocumentCreator.SNS.Logger.LOG.MethodEntry(GetCompleteFunctionName(System.Reflection.MethodBase.GetCurrentMethod()), "sUrl:{0} index:{1}", sUrl, nFeatureLen);
 
             if (nFeatureLen == 0)
@@ -101,7 +101,7 @@ namespace snsPlugins
                     }
                     // Any page under the picasaweb root counts as signed in, including the album
                     // overview.
-                    m_loggingState = LoginStatus.LoginStatusLOGGED;
+                    m_loggingState = LoginStatus.LOGGED_ID;
                 }
                 EasyDocumentCreator.SNS.Logger.LOG.Debug("{0} m_loggingState:{1} m_sCurrAlbum:{2}",GetCompleteFunctionName(System.Reflection.MethodBase.GetCurrentMethod()), m_loggingState, m_sCurrAlbum);
             }
@@ -110,11 +110,11 @@ namespace snsPlugins
             // state set above.
             if (IsLoggedOut(sUrl))
             {
-                m_loggingState = LoginStatus.LoginStatusLOGOFF;
+                m_loggingState = LoginStatus.LOGGED_OUT;
                 ResetToken();
             }
 
-            if ((m_loggingState == LoginStatus.LoginStatusLOGOFF) && (m_googleAuthData == null) && sUrl.Contains("accounts.google.com/ServiceLogin?elo=1"))
+            if ((m_loggingState == LoginStatus.LOGGED_OUT) && (m_googleAuthData == null) && sUrl.Contains("accounts.google.com/ServiceLogin?elo=1"))
             {
                 RenewAccessToken();
             }
@@ -252,35 +252,35 @@ namespace snsPlugins
         protected override void ProcessLoggedStateByURL(String urlIncoming)
         {
             LoginStatus newState = m_loggingState;
-            if (m_loggingState == LoginStatus.LoginStatusNONE)
+            if (m_loggingState == LoginStatus.INITIAL)
             {
                 if (urlIncoming.Contains("lh/myphotos"))
                 {
-                    newState = LoginStatus.LoginStatusPROCESSING;
+                    newState = LoginStatus.TRIED_IN;
                 }
                 if (urlIncoming.Contains("accounts.google.com/o/oauth2/postmessageRelay?parent="))
                 {
-                    m_loggingState = LoginStatus.LoginStatusLOGGED;
+                    m_loggingState = LoginStatus.LOGGED_ID;
                 }
             }
-            if ((m_loggingState == LoginStatus.LoginStatusPROCESSING) && urlIncoming.Contains("lh/myphotos"))
+            if ((m_loggingState == LoginStatus.TRIED_IN) && urlIncoming.Contains("lh/myphotos"))
             {
-                newState = LoginStatus.LoginStatusLOGGED;
+                newState = LoginStatus.LOGGED_ID;
             }
-            if ((m_loggingState == LoginStatus.LoginStatusLOGGED) && urlIncoming.Contains("/accounts/Logout"))
+            if ((m_loggingState == LoginStatus.LOGGED_ID) && urlIncoming.Contains("/accounts/Logout"))
             {
-                newState = LoginStatus.LoginStatusLOGOFF;
+                newState = LoginStatus.LOGGED_OUT;
                 m_googleAuthData = null;
             }
             // Reached only after a logout cleared the token, so the sign-in flow is restarted from
             // the authorization page.
-            if ((m_loggingState == LoginStatus.LoginStatusLOGOFF) && (m_googleAuthData == null) && urlIncoming.Contains("accounts.google.com/ServiceLogin?elo=1"))
+            if ((m_loggingState == LoginStatus.LOGGED_OUT) && (m_googleAuthData == null) && urlIncoming.Contains("accounts.google.com/ServiceLogin?elo=1"))
             {
                 RenewAccessToken();
-                newState = LoginStatus.LoginStatusNONE;
+                newState = LoginStatus.INITIAL;
                 // access_type=offline asks for a refresh token, and approval_prompt=force shows
                 // the consent screen again.
-                String sAuthUrl = String.Format("https://accounts.google.com/o/oauth2/auth?scope={0}&state=%2Fprofile&redirect_uri={1}&response_type=code&client_id={2}&approval_prompt=force&access_type=offline", "https://docs.google.com/feeds+https://picasaweb.google.com/data", "http://callback.example/edc", "YOUR_CLIENT_ID.apps.googleusercontent.com");
+                String sAuthUrl = String.Format("https://accounts.google.com/o/oauth2/auth?scope={0}&state=%2Fprofile&redirect_uri={1}&response_type=code&client_id={2}&approval_prompt=force&access_type=offline", "https://docs.google.com/feeds+https://picasaweb.google.com/data", "http://www.docsender.example/edc", "YOUR_CLIENT_ID.apps.googleusercontent.com");
                 uploadBrowser.Navigate(sAuthUrl);
             }
             // The sender is refreshed only when the state actually changes.
