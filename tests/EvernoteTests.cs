@@ -30,9 +30,7 @@ namespace GalviVo.Tests
             {
                 string notebook = SignIn(session);
                 Assert.True(session.CanUpload());
-                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
-                Assert.True(Session.Pump(() => session.Toast != null));
-                Assert.Equal("The content was uploaded successfully.", session.Toast);
+                session.Upload();
                 Assert.Equal(new object[] { 50u, 100u }, session.Scales.Where(s => s is uint).ToArray());
 
                 string[] notes = Directory.GetFiles(notebook, "*.enml");

@@ -60,9 +60,7 @@ namespace GalviVo.Tests
                 Assert.Equal("Easy Document Creator Photos.", File.ReadAllText(Path.Combine(album, "name")));
                 Assert.True(session.CanUpload());
 
-                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
-                Assert.True(Session.Pump(() => session.Toast != null));
-                Assert.Equal("The content was uploaded successfully.", session.Toast);
+                session.Upload();
                 Assert.Equal(2, Photos(album).Length);
                 Assert.Equal(new object[] { 50u, 100u }, session.Scales.Where(s => s is uint).ToArray());
             }

@@ -13,9 +13,7 @@ namespace GalviVo.Tests
             {
                 string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
                 Assert.True(session.CanUpload());
-                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
-                Assert.True(Session.Pump(() => session.Toast != null));
-                Assert.Equal("The content was uploaded successfully.", session.Toast);
+                session.Upload();
                 Assert.Equal(2, Directory.GetFiles(user).Length);
                 Assert.Equal(new object[] { 50u, 100u }, session.Scales.Where(s => s is uint).ToArray());
             }

@@ -19,13 +19,6 @@ namespace GalviVo.Tests
             return Session.Newest(Path.Combine(Session.Service("google"), "users"));
         }
 
-        static void Upload(Session session)
-        {
-            session.Exec(CGalviVo.EDCID_BASE_FUNC3);
-            Assert.True(Session.Pump(() => session.Toast != null));
-            Assert.Equal("The content was uploaded successfully.", session.Toast);
-        }
-
         static string Folder(string path)
         {
             Directory.CreateDirectory(path);
@@ -40,7 +33,7 @@ namespace GalviVo.Tests
                 string user = SignIn(session);
                 session.Navigate("https://picasaweb.google.com/lh/myphotos?noredirect=1");
                 Assert.True(session.CanUpload());
-                Upload(session);
+                session.Upload();
                 Assert.Equal(2, Directory.GetFiles(Path.Combine(user, "picasa", "default")).Length);
                 Assert.Contains(50u, session.Scales);
                 Assert.Equal(100u, session.Scales.OfType<uint>().Last());
@@ -56,7 +49,7 @@ namespace GalviVo.Tests
                 string trip = Folder(Path.Combine(user, "picasa", "5001"));
                 File.WriteAllText(Path.Combine(trip, "name"), "Trip");
                 session.Navigate("https://picasaweb.google.com/" + Path.GetFileName(user) + "/Trip");
-                Upload(session);
+                session.Upload();
                 Assert.Equal(2, Directory.GetFiles(trip).Length);
             }
         }
@@ -69,7 +62,7 @@ namespace GalviVo.Tests
             {
                 string user = SignIn(session);
                 Assert.True(session.CanUpload());
-                Upload(session);
+                session.Upload();
                 string root = Path.Combine(user, "drive", "root");
                 Assert.Equal(new[] { "image1.png", "image2.png" }, Directory.GetFiles(root).Select(Path.GetFileName).OrderBy(f => f));
                 Assert.Equal(File.ReadAllBytes(images[1]), File.ReadAllBytes(Path.Combine(root, "image2.png")));
@@ -84,7 +77,7 @@ namespace GalviVo.Tests
                 string user = SignIn(session);
                 string folder = Folder(Path.Combine(user, "drive", "0Bfolder"));
                 session.Navigate("https://drive.google.com/drive/?ddrp=1#folders/0Bfolder");
-                Upload(session);
+                session.Upload();
                 Assert.Single(Directory.GetFiles(folder));
 
                 session.Navigate("https://drive.google.com/drive/?ddrp=1#folders/0Bgone");

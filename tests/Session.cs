@@ -83,6 +83,16 @@ namespace GalviVo.Tests
             Sender.Exec(ref group, command, 0, IntPtr.Zero, IntPtr.Zero);
         }
 
+        /// <summary>
+        /// Runs the host's Upload and waits for the batch to end with the success toast.
+        /// </summary>
+        public void Upload()
+        {
+            Exec(CGalviVo.EDCID_BASE_FUNC3);
+            Assert.True(Pump(() => Toast != null));
+            Assert.Equal("The content was uploaded successfully.", Toast);
+        }
+
         public string Toast
         {
             get { object toast; lock (Bag.Values) Bag.Values.TryGetValue(CGalviVo.EDCPR_SCAN_TOAST_MSG, out toast); return (string)toast; }

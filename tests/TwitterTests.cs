@@ -20,9 +20,7 @@ namespace GalviVo.Tests
             {
                 string user = session.AuthorizeRequestToken("twitter", "https://api.twitter.com/oauth/authorize?oauth_token=");
                 Assert.True(session.CanUpload());
-                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
-                Assert.True(Session.Pump(() => session.Toast != null));
-                Assert.Equal("The content was uploaded successfully.", session.Toast);
+                session.Upload();
                 Assert.Equal(new[] { Message, Message + " (2)" }, Posts(user));
                 Assert.Equal(new object[] { 50u, 100u }, session.Scales.Where(s => s is uint).ToArray());
             }
