@@ -81,10 +81,10 @@ namespace GalviVo.Tests
             HostSite first = new HostSite(null), second = new HostSite(null);
             first.Changed += (property, value) => seen.Add("1:" + property + "=" + value);
             second.Changed += (property, value) => seen.Add("2:" + property + "=" + value);
-            uint cookie = 0;
+            uint cookie = 0, secondCookie = 0;
             Assert.Equal(CGalviVo.E_INVALIDARG, sender.Advice(null, ref cookie));
             sender.Advice(first, ref cookie);
-            sender.Advice(second, ref cookie);
+            sender.Advice(second, ref secondCookie);
 
             object scale = 40;
             sender.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref scale);
@@ -92,7 +92,7 @@ namespace GalviVo.Tests
             sender.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_TITLE, ref scale);
             Assert.Equal(new[] { "1:base.scale=40", "2:base.scale=40" }, seen);
 
-            sender.Detach(2);
+            sender.Detach(secondCookie);
             sender.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_RANGE, ref scale);
             sender.Detach(0);
             sender.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_RANGE, ref scale);

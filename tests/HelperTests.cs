@@ -46,6 +46,7 @@ namespace GalviVo.Tests
             HttpAPILayer.SOLRAZOWebRequest request = new HttpAPILayer.SOLRAZOWebRequest();
             request.AddContentTypeHeader(HttpAPILayer.QueryContentType.MultipartFormData);
             request.AddFormDataSectionWithText("message", "a b");
+            request.AddFormSectionFromParam("name", "title");
             request.AddFormDataSection("source");
             request.AddContentLine();
             request.AddBlob(new byte[] { 0, 0xff, 0x41 });
@@ -56,6 +57,7 @@ namespace GalviVo.Tests
             Assert.StartsWith("--", lines[0]);
             string boundary = lines[0].Substring(2);
             Assert.Equal(new[] { "--" + boundary, "Content-Disposition: form-data; name=\"message\"", "", "a b",
+                "--" + boundary, "Content-Disposition: form-data; name=\"title\"",
                 "--" + boundary, "Content-Disposition: form-data; name=\"source\"", "", "\0\u00ffA", "--" + boundary + "--", "" }, lines);
         }
 
@@ -65,6 +67,7 @@ namespace GalviVo.Tests
             string url = "http://host/cb?oauth_token=abc&oauth_verifier=xyz";
             Assert.Equal("abc", HttpAPILayer.ExtractParameterFromURL(url, "oauth_token", 0));
             Assert.Equal("xyz", HttpAPILayer.ExtractParameterFromURL(url, "oauth_verifier=", 0));
+            Assert.Equal("def", HttpAPILayer.ExtractParameterFromURL(url + "&token=def", "token", 0));
             Assert.Equal("", HttpAPILayer.ExtractParameterFromURL(url, "code", 0));
             Assert.Equal("", HttpAPILayer.ExtractParameterFromURL(url, "", 0));
         }

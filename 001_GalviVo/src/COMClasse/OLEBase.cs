@@ -53,7 +53,7 @@ namespace COMClasse
         /// The inherited IOleWindow methods are declared again with "new" so that the vtable order
         /// stays intact. The order of the methods below must match the COM interface.
         /// </summary>
-        new void GetWindow(IntPtr phwnd);
+        new void GetWindow(out IntPtr phwnd);
         new void ContextSensitiveHelp(bool fEnterMode);
         void TranslateAccelerator(ref MSG lpmsg);
         void OnFrameWindowActivate(bool fActivate);

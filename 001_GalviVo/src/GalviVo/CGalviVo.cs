@@ -218,8 +218,7 @@ namespace GalviVo
         }
 
         /// <summary>
-        /// Registers a sink and returns NOERROR, but pdwID is never written, so callers get no
-        /// cookie back and can only remove it with Detach(0).
+        /// Registers a sink and returns its cookie in pdwID, which Detach takes to remove it.
         /// </summary>
         public uint Advice(Object pNotify, ref uint pdwID)
         {
@@ -240,6 +239,7 @@ namespace GalviVo
                 // Keys grow from the largest one in use: with keys 1 and 3 registered, the next
                 // sink gets 4; a removed highest key is reused.
                 m_even.Add(++pos, pNotify);
+                pdwID = pos;
             }
 
             return NOERROR;
@@ -376,19 +376,21 @@ namespace GalviVo
         }
 
         /// <summary>
-        /// Replacing the site disposes the old form and drops all sinks; a null site leaves no
-        /// form, so later calls that use m_form would throw.
+        /// Replacing the site releases the old site, disposes the old form and drops all sinks; a
+        /// null site leaves no form, so later calls that use m_form would throw.
         /// </summary>
         public uint SetSite(Object site)
         {
             if (m_site != null)
             {
                 Marshal.ReleaseComObject(m_site);
+                m_site = null;
             }
 
             if (m_form != null)
             {
                 m_form.Dispose();
+                m_form = null;
                 Detach(0);
             }
 

@@ -202,6 +202,7 @@ namespace GalviVo
             // A missing registry key gives null to GetCurrentLanguage.
             RegistryKey registryKey = baseKey.OpenSubKey(@"Software\Quavilor\Easy Document Creator\Resources");
             configMgr.GetCurrentLanguage(ref retLocale, registryKey);
+            registryKey.Close();
             return retLocale;
         }
         public string[] signoutStrings = new string[] { "signout", "sign_out", "logout", "log_out", "loggedout", "logged_out" };

@@ -80,11 +80,12 @@ namespace aldaVel
                 }
                 else
                 {
-                    // Without a blob, multipart bodies get their footer appended to contents here,
-                    // so calling this twice adds a second footer.
+                    // Without a blob, multipart bodies end with the footer, added to a copy of
+                    // contents so that calling this twice gives the same body.
+                    StringBuilder body = new StringBuilder(contents.ToString());
                     if (m_type == QueryContentType.MultipartFormData)
-                        AddFooter();
-                    return System.Text.Encoding.UTF8.GetBytes(contents.ToString());
+                        body.AppendLine(footer);
+                    return System.Text.Encoding.UTF8.GetBytes(body.ToString());
                 }
                 // Reached only when blob is set and contents.Length is negative, which cannot
                 // happen, so in practice this never returns null.
@@ -186,9 +187,10 @@ namespace aldaVel
 
             public void AddFormSectionFromParam(string name,string value)
             {
-                // Builds the quoted name as name="value", which is then quoted again inside the
-                // Content-Disposition name.
-                AddFormDataSection(string.Format("{0}=\"{1}\"",name,value));
+                // The pair is a parameter of the Content-Disposition line: name "name" and value
+                // "title" give form-data; name="title".
+                contents.AppendLine(header);
+                contents.AppendLine(string.Format("Content-Disposition: form-data; {0}=\"{1}\"", name, value));
             }
 
             public void AddContentLine()
@@ -292,12 +294,14 @@ namespace aldaVel
             if (param.Equals(string.Empty) || param.Equals(string.Empty))
                 return string.Empty;
 
-             // Example: url "x?a=1&b=2", param "b" searches for "b=" and returns "2". Matching is
-             // by substring, so "b" also matches inside "ab=".
+             // Example: url "x?a=1&b=2", param "b" searches for "b=" and returns "2". A match
+             // counts only at the start or after '?', '&' or '#', so "b" does not match inside "ab=".
              if (!param.EndsWith("="))
                  param += "=";
 
              start_index = url.IndexOf(param, start_index);
+             while (start_index > 0 && "?&#".IndexOf(url[start_index - 1]) < 0)
+                 start_index = url.IndexOf(param, start_index + 1);
              if (start_index >= 0)
              {
                  int end_index = url.IndexOf('&', start_index + param.Length);

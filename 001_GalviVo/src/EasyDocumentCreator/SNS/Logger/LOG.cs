@@ -98,7 +98,7 @@ namespace EasyDocumentCreator.SNS.Logger
           //exception logging
           public static void Info(Exception e)
           {
-              _loggers.ErrorFormat("Exception : {0}, {1}", e.Source, e.Message);
+              _loggers.InfoFormat("Exception : {0}, {1}", e.Source, e.Message);
           }
           //info logging for any method entry points
           public static void MethodEntry(object OjectOfMethod, string methodName)
