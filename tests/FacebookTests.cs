@@ -73,7 +73,7 @@ namespace GalviVo.Tests
             {
                 string token = SignIn(session);
                 string trip = new Facebook.FacebookAPI(token).Post("/me/albums", new System.Collections.Generic.Dictionary<string, string> { { "name", "Trip" } }).Dictionary["id"].String;
-                session.Navigate(Albums(token).Single(a => a.Dictionary["id"].String == trip).Dictionary["link"].String);
+                session.Navigate("https://www.facebook.com/media/set/?set=a." + trip);
 
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
                 Assert.True(Session.Pump(() => session.Toast != null));
@@ -81,6 +81,9 @@ namespace GalviVo.Tests
 
                 session.Navigate("https://www.facebook.com/logout.php");
                 Assert.False(session.CanUpload());
+
+                session.Navigate(Session.Redirect(Dialog).Split('&')[0]);
+                Assert.True(session.CanUpload());
             }
         }
 

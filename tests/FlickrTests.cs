@@ -31,6 +31,16 @@ namespace GalviVo.Tests
                 Assert.Empty(Directory.GetFiles(user));
                 Assert.Equal("The content upload was cancelled by the user.", session.Toast);
             }
+            string empty = Session.Images(1)[0];
+            File.WriteAllText(empty, "");
+            using (Session session = new Session("Flickr", empty, Session.Images(1)[0]))
+            {
+                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                session.Exec(CGalviVo.EDCID_BASE_FUNC1);
+                Assert.True(Session.Pump(() => session.Scales.Contains(100u)));
+                Assert.Empty(Directory.GetFiles(user));
+            }
         }
 
         [Fact]
@@ -52,14 +62,26 @@ namespace GalviVo.Tests
                 session.Navigate("https://www.flickr.com/logout.gne");
                 Assert.False(session.CanUpload());
             }
-            using (Session session = new Session("Flickr", empty))
+            using (Session session = new Session("Flickr", empty, Session.Images(1)[0]))
             {
+                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                Assert.DoesNotContain("EDC dialog", Session.Printed(session.Upload));
+                Assert.Single(Directory.GetFiles(user));
+            }
+            using (Session session = new Session("Flickr", Session.Images(2)))
+            {
+                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                session.Navigate("https://www.flickr.com/logout.gne");
+                Session.Pump(() => false, 1500);
+                Assert.True(Directory.GetFiles(user).Length <= 1);
+                session.Exec(CGalviVo.EDCID_BASE_FUNC1);
+
+                string requests = Path.Combine(Session.Service("flickr"), "requests");
+                session.Navigate("https://www.flickr.com/");
+                Assert.True(Session.Pump(() => Directory.GetFiles(requests).Length > 0));
                 session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
-                Assert.Equal("", Session.Printed(() =>
-                {
-                    session.Exec(CGalviVo.EDCID_BASE_FUNC3);
-                    Session.Pump(() => false, 1500);
-                }));
+                Assert.True(session.CanUpload());
             }
         }
     }

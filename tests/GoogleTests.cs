@@ -84,6 +84,35 @@ namespace GalviVo.Tests
                 string printed = Session.Printed(() => session.Exec(CGalviVo.EDCID_BASE_FUNC3));
                 Assert.Equal("EDC dialog [] Uploading the content failed.", printed.Trim());
                 Assert.False(session.CanUpload());
+                session.Exec(CGalviVo.EDCID_BASE_FUNC1);
+                Assert.Equal("The content upload was cancelled by the user.", session.Toast);
+            }
+        }
+
+        [Fact]
+        public void DriveStopCancelsTheRunningUpload()
+        {
+            string[] images = Session.Images(1);
+            File.WriteAllBytes(images[0], new byte[2 << 20]);
+            using (Session session = new Session("Google Drive", images))
+            {
+                string user = SignIn(session);
+                session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                session.Exec(CGalviVo.EDCID_BASE_FUNC1);
+                Session.Pump(() => false, 1500);
+                Assert.False(Directory.Exists(Path.Combine(user, "drive", "root")));
+            }
+        }
+
+        [Fact]
+        public void SpentSignInCodeIsReportedInTheHostDialog()
+        {
+            using (Session session = new Session("Picasa", Session.Images(1)))
+            {
+                Assert.True(Session.Pump(() => !session.UploadWindow.UseWaitCursor));
+                string printed = Session.Printed(() => session.Navigate("http://www.docsender.example/edc?code=spent"));
+                Assert.StartsWith("EDC dialog [HTTP error with code: 400]", printed);
+                Assert.False(session.CanUpload());
             }
         }
 

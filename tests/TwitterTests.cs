@@ -45,6 +45,23 @@ namespace GalviVo.Tests
         }
 
         [Fact]
+        public void FailedPostIsReportedInTheHostDialog()
+        {
+            using (Session session = new Session("Twitter", Session.Images(2)))
+            {
+                string user = session.AuthorizeRequestToken("twitter", "https://api.twitter.com/oauth/authorize?oauth_token=");
+                Directory.Delete(user, true);
+                string printed = Session.Printed(() =>
+                {
+                    session.Exec(CGalviVo.EDCID_BASE_FUNC3);
+                    Assert.True(Session.Pump(() => session.Toast != null));
+                });
+                Assert.StartsWith("EDC dialog [Twitter:] Invalid or expired token.", printed);
+                Assert.Equal("The content upload was cancelled by the user.", session.Toast);
+            }
+        }
+
+        [Fact]
         public void StopDuringBatchDeletesThePostThatArrived()
         {
             using (Session session = new Session("Twitter", Session.Images(2)))

@@ -217,18 +217,18 @@ namespace aldaVel{
 
                     m_GoogleOAuthAccessParameters.AccessCode = accessCode;
 
-                    // This exchanges the code for tokens inside the parameters object, and the
-                    // values are then copied into m_googleAuthData.
-                    OAuthUtil.GetAccessToken(m_GoogleOAuthAccessParameters);
                     try{
+                        // This exchanges the code for tokens inside the parameters object, and the
+                        // values are then copied into m_googleAuthData.
+                        OAuthUtil.GetAccessToken(m_GoogleOAuthAccessParameters);
                         m_googleAuthData = new GoogleAuthData();
 
                         m_googleAuthData.access_token = m_GoogleOAuthAccessParameters.AccessToken;
                         m_googleAuthData.token_type = m_GoogleOAuthAccessParameters.TokenType;
                         m_googleAuthData.refresh_token = m_GoogleOAuthAccessParameters.RefreshToken;
                         // If no refresh token came back, this call throws a
-                        // NullReferenceException. That exception is caught below and reported to
-                        // the error handler.
+                        // NullReferenceException. That exception, like a failed exchange, is
+                        // caught below and reported to the error handler.
                         m_googleAuthData.refresh_token.ToString();
                     }catch (Exception e){
                         LOG.Debug("{0} Exception Message:{1}", GetCompleteFunctionName(MethodBase.GetCurrentMethod()), e.Message);
@@ -456,7 +456,7 @@ namespace aldaVel{
         protected void processException(Exception ex){
             int err;
             LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()));
-            LOG.Debug(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "Exception Message:{0}", ex.Message);
+            LOG.Debug("{0} Exception Message:{1}", GetCompleteFunctionName(MethodBase.GetCurrentMethod()), ex.Message);
 
             // Any exception outside the LoggedException family keeps this default code.
             // ServiceUnavailableException is tested before the general authentication case so it

@@ -23,6 +23,8 @@ namespace aldaVel
         protected DocumentsService m_GoogleDocsService;
         protected GOAuth2RequestFactory m_reqGoogleDocsFactory;
         protected OAuth2Parameters m_googleoauthparams;
+        protected ResumableUploader m_uploader;
+        protected UploadProgress m_uploadProgress;
 
         public override string GetSNSName()
         {
@@ -69,15 +71,12 @@ namespace aldaVel
         {
             LOG.MethodEntry(GetCompleteFunctionName(System.Reflection.MethodInfo.GetCurrentMethod()), "isWellFinished:{0}", isWellFinished);
 
-            // The cancel token carries the current file name with an empty path and zero percent.
-            var progress = new UploadProgress();
-            progress.file = m_sFileInUpload;
-            progress.path = string.Empty;
-            progress.percent = 0;
-
-            // Cancels the pending asynchronous operation on the service before the base class
-            // handles the cancellation.
-            m_GoogleDocsService.CancelAsync(progress);
+            // Cancels the running upload on its uploader, by the token it was started with,
+            // before the base class handles the cancellation.
+            if (m_uploader != null)
+            {
+                m_uploader.CancelAsync(m_uploadProgress);
+            }
 
             base.CancelUpload(isWellFinished);
 
@@ -177,6 +176,7 @@ namespace aldaVel
                         // below resets the login state.
                         WebResponse webResponse = request.GetResponse();
                         string a_sLocation = webResponse.Headers["Location"];
+                        webResponse.Close();
                         Uri resumableUploadUrl = new Uri(a_sLocation);
 
                         LOG.Debug("{0} ResuambleUri:{1}", GetCompleteFunctionName(System.Reflection.MethodInfo.GetCurrentMethod()), resumableUploadUrl.ToString());
@@ -189,11 +189,11 @@ namespace aldaVel
                         de.Links.Add(alink);
                         de.Service = m_GoogleDocsService;
 
-                        ResumableUploader ru = new ResumableUploader();
+                        ResumableUploader ru = m_uploader = new ResumableUploader();
                         ru.AsyncOperationCompleted += new AsyncOperationCompletedEventHandler(onGoogleDone);
                         ru.AsyncOperationProgress += new AsyncOperationProgressEventHandler(onGoogleProgress);
 
-                        UploadProgress progress = new UploadProgress();
+                        UploadProgress progress = m_uploadProgress = new UploadProgress();
                         progress.file = s_name;
                         progress.path = s_path;
                         progress.percent = 0;

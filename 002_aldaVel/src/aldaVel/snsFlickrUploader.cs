@@ -221,8 +221,8 @@ namespace aldaVel
                 DoUploadWorkerProcArgs args = new DoUploadWorkerProcArgs();
                 args.imageName = s_name;
                 args.imageData = image;
-                // Each upload gets its own thread with its own argument object. m_Flickr_OnDone is
-                // the only place that clears m_workingThread.
+                // Each upload gets its own thread with its own argument object. m_Flickr_OnDone
+                // clears m_workingThread, or the thread itself when it finds no service object.
                 m_workingThread = new System.Threading.Thread(
                     new ParameterizedThreadStart(DoUploadThreadProc));
                 m_workingThread.Start(args);
@@ -270,10 +270,11 @@ namespace aldaVel
             }
 
 			// The library cannot stop an upload in flight. On cancel, the photo that has just
-			// arrived is deleted and the batch is reported as complete at 100.
+			// arrived, if any, is deleted and the batch is reported as complete at 100.
 			if (m_bCancel)
 			{
-				m_Flickr.PhotosDelete(e.Result);
+				if (m_Flickr != null && !e.HasError)
+					m_Flickr.PhotosDelete(e.Result);
 				uint uPercent = 100;
 
 				if (m_send != null)
@@ -305,12 +306,14 @@ namespace aldaVel
                 switch (e.ErrorCode)
                 {
                     // Codes 2 and 4 come from directory values the host sends that the service
-                    // rejects. They are ignored so the user sees no error.
+                    // rejects. They are skipped so the user sees no error, and the batch goes on.
                     case 2:
                     case 4:
-                        // Do nothing when specified parameter is invalid
+                        // Report nothing when specified parameter is invalid
                         // EDC sends invalid information about specifing particular directory
                         // such as Desktop and Books.
+                        if (!continueUpload() && m_send != null)
+                            uploadBrowser.BeginInvoke(onFlickrDoneEvent, new object[] { (uint)100 });
                         break;
                     case 3:
                         m_errorHandler.ReportError(this, 108);
@@ -393,11 +396,13 @@ namespace aldaVel
 						// 75. 100 is sent only by m_Flickr_OnDone after the last file.
 						uint uPercent = ((uint)((float)(m_percent * 100) / m_sFiles.Length));
 						uploadBrowser.BeginInvoke(onFlickrDoneEvent, new object[] { uPercent });
-						// Returning true tells m_Flickr_OnDone that another upload thread is
-						// running, so it must not report completion.
-						return true;
 					}
+					// Returning true tells m_Flickr_OnDone that another upload thread is
+					// running, so it must not report completion.
+					return true;
 				}
+				// A file that could not be started is skipped.
+				m_percent++;
 			}
 			Logger.LOG.MethodExit(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()));
 			return false;
@@ -439,17 +444,24 @@ namespace aldaVel
         /// <param name="args">parameter from caller thread, the arguments object of type DoUploadWorkerProcArgs</param>
         private void DoUploadThreadProc(object args)
         {
-            if (args is DoUploadWorkerProcArgs)
+            // ResetToken may have dropped the service object before this thread runs; then nothing
+            // is uploaded and the thread no longer counts as working.
+            Flickr flickr = m_Flickr;
+            if (args is DoUploadWorkerProcArgs && flickr != null)
             {
                 DoUploadWorkerProcArgs parsedargs = args as DoUploadWorkerProcArgs;
                 // The image bytes are wrapped in a stream. Title and file name are both the image
                 // name, and photos are public and not restricted to family or friends.
-                m_Flickr.UploadPictureAsync(new MemoryStream(parsedargs.imageData), parsedargs.imageName,
+                flickr.UploadPictureAsync(new MemoryStream(parsedargs.imageData), parsedargs.imageName,
                     parsedargs.imageName, String.Empty, String.Empty, 
                     true, /* isPublic */
                     false, /* isFamily */
                     false, /* isFriend */
                     ContentType.Photo, SafetyLevel.None, HiddenFromSearch.None, m_Flickr_OnDone);
+            }
+            else
+            {
+                m_workingThread = null;
             }
         }
 

@@ -153,7 +153,7 @@ namespace snsPlugins
                         parameters.AccessType = m_googleAuthData.token_type;
                         parameters.AccessToken = m_googleAuthData.access_token;
                         parameters.RefreshToken = m_googleAuthData.refresh_token;
-                        parameters.TokenExpiry = new DateTime((long)m_googleAuthData.expires_in);
+                        parameters.TokenExpiry = DateTime.Now.AddSeconds(m_googleAuthData.expires_in);
                         parameters.TokenType = m_googleAuthData.token_type;
 
                         m_reqPicasaFactory = new GOAuth2RequestFactory("lh2", "Easy Document Creator", parameters);
@@ -260,7 +260,7 @@ namespace snsPlugins
                 }
                 if (urlIncoming.Contains("accounts.google.com/o/oauth2/postmessageRelay?parent="))
                 {
-                    m_loggingState = LoginStatus.LOGGED_ID;
+                    newState = LoginStatus.LOGGED_ID;
                 }
             }
             if ((m_loggingState == LoginStatus.TRIED_IN) && urlIncoming.Contains("lh/myphotos"))

@@ -134,10 +134,13 @@ namespace aldaVel
                 nIndex = sUrl.IndexOf(accessToken, nIndex + "http://www.edc-redirect.example/edc".Length);
                 if (nIndex >= 0)
                 {
-                    // The token is taken up to the next '&'. If it is the last parameter, IndexOf
-                    // returns -1 and the Substring length goes negative, throwing
-                    // ArgumentOutOfRangeException.
+                    // The token is taken up to the next '&', or to the end of the URL when it is
+                    // the last parameter.
                     int nEndIndex = sUrl.IndexOf('&', nIndex + accessToken.Length);
+                    if (nEndIndex < 0)
+                    {
+                        nEndIndex = sUrl.Length;
+                    }
                     string strGet = sUrl.Substring(nIndex, nEndIndex - nIndex);
                     // Strips the "access_token=" prefix. For "access_token=abc&expires_in=0",
                     // strGet is "access_token=abc" and the token is "abc".
@@ -414,11 +417,15 @@ namespace aldaVel
                 }
                 else //process albumUrl
                 {
-                    // The id sits between "set=a." and the next '.'. For
+                    // The id sits between "set=a." and the next '.', or the end of the URL. For
                     // ".../set/?set=a.123.456&type=3" the id is "123".
                     int index = albumUrl.IndexOf(albumURL);
                     int begin = index + albumURL.Length;
                     int end = albumUrl.IndexOf('.', begin);                    
+                    if (end < 0)
+                    {
+                        end = albumUrl.Length;
+                    }
                     string strId = albumUrl.Substring(begin, end - begin);
 
                     // The id is accepted only if it is one of the user's own albums; otherwise the

@@ -552,10 +552,13 @@ namespace aldaVel
 					if (m_send != null) {
 						uploadBrowser.BeginInvoke( evernoteUploadAsyncDone, new object[]{ percent});
 					}
+					// True means another file was started. The caller then skips the final 100
+					// report.
+					return true;
 				}
-				// True means another file was started, even if UploadImage failed. The caller then
-				// skips the final 100 report.
-				return true;
+				// A file that could not be started was reported by UploadImage; the next one is
+				// tried.
+				return continueUpload();
 			}
 			LOG.MethodExit(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()));
 

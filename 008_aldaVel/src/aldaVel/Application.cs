@@ -182,9 +182,8 @@ namespace aldaVel
                             twitTokenToSave = m_twitAccessToken.ScreenName.ToString();
                             m_send.Write("boot.save.twitter.name", ref twitTokenToSave);
 
-                            // An explicit decimal-to-int conversion throws OverflowException for
-                            // an id outside the Int32 range.
-                            twitTokenToSave = (int)m_twitAccessToken.UserId;
+                            // Twitter user ids are 64-bit, so the id is kept as a long.
+                            twitTokenToSave = (long)m_twitAccessToken.UserId;
                             m_send.Write("boot.save.twitter.userid", ref twitTokenToSave);
                         }
                     }
@@ -324,7 +323,7 @@ namespace aldaVel
             {
                 if (e.Error != null)
                 {
-                    if (String.IsNullOrEmpty(e.Error.Message))
+                    if (!String.IsNullOrEmpty(e.Error.Message))
                     {
                         m_errorHandler.ReportError(this, e.Error);
                     }
@@ -481,12 +480,12 @@ namespace aldaVel
             signature = System.Web.HttpUtility.UrlEncode(signature);
 
             var sHttpAuthHeader = String.Format(CultureInfo.InvariantCulture, oAuthHtpHeaderFormat, twitConsumerKey, nonce, signature, timestamp, m_twitAccessToken.Token.ToString());
-            m_twitWebClient.Headers.Add("Authorization", sHttpAuthHeader);
+            m_twitWebClient.Headers.Set("Authorization", sHttpAuthHeader);
 
             //Init headers
             string sPercentHttpSuffix = (m_sFiles.Length == 1 || m_percent == 0) ? "" : String.Format(" ({0})", m_percent + 1);
             m_twitWebClient.Encoding = System.Text.Encoding.UTF8;
-            m_twitWebClient.Headers.Add("Content-Type", String.Format("multipart/form-data; boundary={0}", boundary));
+            m_twitWebClient.Headers.Set("Content-Type", String.Format("multipart/form-data; boundary={0}", boundary));
             var basicHeader = String.Format("--{0}", boundary);
             var endHeader = String.Format("--{0}--", boundary);
             var message = (m_status.Length > 0) ? m_status + sPercentHttpSuffix : twitMessage + sPercentHttpSuffix;

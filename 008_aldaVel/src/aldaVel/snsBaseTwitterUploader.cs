@@ -151,11 +151,12 @@ namespace aldaVel
 			{
 				var tweet = tweetResponse;
 
+				// This runs on a pool thread, so the browser is driven on its own thread.
 				var response = twitter.TimelineOperations.DeleteStatusAsync(tweet.ID)
-					.ContinueWith(deleteTask => uploadBrowser.Refresh());
+					.ContinueWith(deleteTask => uploadBrowser.BeginInvoke(new MethodInvoker(uploadBrowser.Refresh)));
 				m_bUploadCanceled = false;
 				m_bUploadInProgress = false;
-				uploadBrowser.Navigate(twitPostedUrl);
+				uploadBrowser.BeginInvoke(new Action<string>(uploadBrowser.Navigate), twitPostedUrl);
 				return;
 			}
 

@@ -49,9 +49,20 @@ namespace aldaVel
 				m_bUploadInProgress = true;
 				var uploadAsyncTask = twitter.TimelineOperations.UpdateStatusAsync(msg, new FileResource(s_path));
 
-				uploadAsyncTask.ContinueWith(
-						tweet => m_twitWebClient_UploadDataCompleted(uploadAsyncTask.Result)
-					);
+				uploadAsyncTask.ContinueWith(tweet =>
+					{
+						// A post that fails ends the batch as a post that cannot start does.
+						if (tweet.IsFaulted)
+						{
+							m_errorHandler.ReportError(this, tweet.Exception.InnerException);
+							m_bUploadInProgress = false;
+							CancelUpload(false);
+						}
+						else
+						{
+							m_twitWebClient_UploadDataCompleted(tweet.Result);
+						}
+					});
 				ret = true;
 
 			}
