@@ -6,12 +6,20 @@ namespace GalviVo.Tests
 {
     public class FlickrTests
     {
+        /// <summary>
+        /// The user authorises the plug-in's request token; returns the user's folder at the service.
+        /// </summary>
+        static string SignIn(Session session)
+        {
+            return session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+        }
+
         [Fact]
         public void SignInThenUploadTwoImages()
         {
             using (Session session = new Session("Flickr", Session.Images(2)))
             {
-                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                string user = SignIn(session);
                 Assert.True(session.CanUpload());
                 session.Upload();
                 Assert.Equal(2, Directory.GetFiles(user).Length);
@@ -24,7 +32,7 @@ namespace GalviVo.Tests
         {
             using (Session session = new Session("Flickr", Session.Images(2)))
             {
-                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                string user = SignIn(session);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC1);
                 Assert.True(Session.Pump(() => session.Scales.Contains(100u)));
@@ -35,7 +43,7 @@ namespace GalviVo.Tests
             File.WriteAllText(empty, "");
             using (Session session = new Session("Flickr", empty, Session.Images(1)[0]))
             {
-                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                string user = SignIn(session);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC1);
                 Assert.True(Session.Pump(() => session.Scales.Contains(100u)));
@@ -51,7 +59,7 @@ namespace GalviVo.Tests
             File.WriteAllText(empty, "");
             using (Session session = new Session("Flickr", text))
             {
-                session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                SignIn(session);
                 string printed = Session.Printed(() =>
                 {
                     session.Exec(CGalviVo.EDCID_BASE_FUNC3);
@@ -64,13 +72,13 @@ namespace GalviVo.Tests
             }
             using (Session session = new Session("Flickr", empty, Session.Images(1)[0]))
             {
-                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                string user = SignIn(session);
                 Assert.DoesNotContain("EDC dialog", Session.Printed(session.Upload));
                 Assert.Single(Directory.GetFiles(user));
             }
             using (Session session = new Session("Flickr", Session.Images(2)))
             {
-                string user = session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                string user = SignIn(session);
                 session.Exec(CGalviVo.EDCID_BASE_FUNC3);
                 session.Navigate("https://www.flickr.com/logout.gne");
                 Session.Pump(() => false, 1500);
@@ -80,7 +88,7 @@ namespace GalviVo.Tests
                 string requests = Path.Combine(Session.Service("flickr"), "requests");
                 session.Navigate("https://www.flickr.com/");
                 Assert.True(Session.Pump(() => Directory.GetFiles(requests).Length > 0));
-                session.AuthorizeRequestToken("flickr", "https://www.flickr.com/services/oauth/authorize?oauth_token=");
+                SignIn(session);
                 Assert.True(session.CanUpload());
             }
         }
