@@ -4,7 +4,7 @@ using System.Text;
 using aldaVel;
 using EasyDocumentCreator.SNS.Logger;
 using Microsoft.Win32;
-using Tarcer;
+using Tracer;
 using Xunit;
 
 namespace GalviVo.Tests

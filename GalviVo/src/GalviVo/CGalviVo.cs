@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using COMClasse;
 using Microsoft.Win32;
 using System.Linq;
-using Tarcer;
+using Tracer;
 using EasyDocumentCreator.SNS.Logger;
 using System.Reflection;
 

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Text;
 
-namespace Tarcer
+namespace Tracer
 {
     /// <summary>
     /// Reads integer settings from GalviVoLogger.ini; a relative file name is looked up in the
