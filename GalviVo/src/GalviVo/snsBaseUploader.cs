@@ -28,7 +28,7 @@ namespace GalviVo
 
         protected Array m_sFiles;
         protected String m_status = "";
-        protected UInt32 m_percent = 0;
+        protected UInt32 m_nFileIndex = 0;
         protected Boolean m_bCancel = false;
 
         protected Boolean m_bLoggedOut = true;
@@ -106,7 +106,7 @@ namespace GalviVo
         /// </summary>
         public virtual void CancelUpload(Boolean isWellFinished)
         {
-            m_percent = 0;
+            m_nFileIndex = 0;
             m_sFileInUpload = "";
 
             if (m_send != null)

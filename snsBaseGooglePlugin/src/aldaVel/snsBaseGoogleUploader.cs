@@ -403,11 +403,11 @@ namespace aldaVel{
         /// <param name="e">The <see cref="Google.GData.Client.AsyncOperationProgressEventArgs"/> instance containing the event data.</param>
         protected void onGoogleProgress(object sender, AsyncOperationProgressEventArgs e){
             float fileCount = m_sFiles.Length;
-            // m_percent holds the index of the file now uploading, not a percentage. Each file is
-            // worth 100/fileCount points. Finished files add m_percent*100/fileCount and the
+            // m_nFileIndex holds the index of the file now uploading. Each file is worth
+            // 100/fileCount points. Finished files add m_nFileIndex*100/fileCount and the
             // current file adds its own percent divided by fileCount. For example, 4 files with
             // index 1 at 50% gives 50/4 + 100/4 = 37.5, which the uint cast makes 37.
-            object value = (uint)(((uint)e.ProgressPercentage/fileCount) + ((uint)(m_percent*100) / fileCount) );
+            object value = (uint)(((uint)e.ProgressPercentage/fileCount) + ((uint)(m_nFileIndex*100) / fileCount) );
             if (m_send != null){
                 m_send.OnChange( CGalviVo.GUID_EDCPBase, "base.scale", ref value);
             }
@@ -424,16 +424,16 @@ namespace aldaVel{
         /// </summary>
         /// <returns></returns>
         protected virtual bool continueUpload(){
-            LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "m_percent:{0}", m_percent);
+            LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "m_nFileIndex:{0}", m_nFileIndex);
             // The index moves on before the bounds check. Past the last file it equals
             // m_sFiles.Length and the method returns false, which the caller takes as "all files
             // done".
-            m_percent++;
-            if (( m_bCancel == false) && ( (uint)m_percent < m_sFiles.Length)){
-                if ( UploadImage( (string)m_sFiles.GetValue(m_percent)) ){
-                    // This is the bar value once file m_percent has started. With 4 files and
+            m_nFileIndex++;
+            if (( m_bCancel == false) && ( (uint)m_nFileIndex < m_sFiles.Length)){
+                if ( UploadImage( (string)m_sFiles.GetValue(m_nFileIndex)) ){
+                    // This is the bar value once file m_nFileIndex has started. With 4 files and
                     // index 2 it is 2*100/4 = 50.
-                    object value = (uint)(((float)(m_percent*100) / m_sFiles.Length));
+                    object value = (uint)(((float)(m_nFileIndex*100) / m_sFiles.Length));
                     if ( m_send != null ){
                         m_send.OnChange( CGalviVo.GUID_EDCPBase, "base.scale", ref value);
                         m_send.Refresh();

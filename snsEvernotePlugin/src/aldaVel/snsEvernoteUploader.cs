@@ -535,20 +535,20 @@ namespace aldaVel
 		/// </returns>
 		protected virtual bool continueUpload()
 		{
-			LOG.MethodEntry(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()), "m_percent:{0}", m_percent);
+			LOG.MethodEntry(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()), "m_nFileIndex:{0}", m_nFileIndex);
 
 			OnEvernoteDoneEvent evernoteUploadAsyncDone = new OnEvernoteDoneEvent(OnEvernoteUploadAsyncDone);
-			m_percent++;
+			m_nFileIndex++;
 
-			// m_percent is used as the index of the next file and is incremented before this
+			// m_nFileIndex is used as the index of the next file and is incremented before this
 			// check. Index 0 is never picked here, and the batch stops once the index reaches the
 			// file count or m_bCancel is set.
-			if( m_bCancel == false && (ulong)m_percent < (ulong)m_sFiles.Length ) {
-				if( UploadImage( (string)m_sFiles.GetValue( m_percent))) {
+			if( m_bCancel == false && (ulong)m_nFileIndex < (ulong)m_sFiles.Length ) {
+				if( UploadImage( (string)m_sFiles.GetValue( m_nFileIndex))) {
 					// This is the share of files already handed to UploadImage. For example, with
-					// 4 files, m_percent 1 gives 1*100/4 = 25. Because m_percent is below the file
+					// 4 files, m_nFileIndex 1 gives 1*100/4 = 25. Because m_nFileIndex is below the file
 					// count here, the result stays under 100.
-					uint percent = (uint)((float)(m_percent*100) / m_sFiles.Length);
+					uint percent = (uint)((float)(m_nFileIndex*100) / m_sFiles.Length);
 					if (m_send != null) {
 						uploadBrowser.BeginInvoke( evernoteUploadAsyncDone, new object[]{ percent});
 					}

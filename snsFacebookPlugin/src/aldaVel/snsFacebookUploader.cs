@@ -576,20 +576,20 @@ namespace aldaVel
         {
             EasyDocumentCreator.SNS.Logger.LOG.MethodEntry(
                 GetCompleteFunctionName(System.Reflection.MethodBase.GetCurrentMethod()),
-                "m_percent:{0} m_bCancel:{1} m_sFiles.Length:{2}", m_percent, m_bCancel, m_sFiles.Length);
+                "m_nFileIndex:{0} m_bCancel:{1} m_sFiles.Length:{2}", m_nFileIndex, m_bCancel, m_sFiles.Length);
 
             OnFacebookDoneEvent _delegate = new OnFacebookDoneEvent(OnFacebookPostDone);
             
-            // m_percent is the index of the current file despite its name; it moves forward once
-            // per finished post.
-            ++m_percent;
-            if ((false == m_bCancel)&&(m_percent < m_sFiles.Length))
+            // m_nFileIndex is the index of the current file; it moves forward once per finished
+            // post.
+            ++m_nFileIndex;
+            if ((false == m_bCancel)&&(m_nFileIndex < m_sFiles.Length))
             {
-                if (UploadImage((String)m_sFiles.GetValue(m_percent)))
+                if (UploadImage((String)m_sFiles.GetValue(m_nFileIndex)))
                 {
                     // Progress is the share of files done. With 4 files and index 1, the value is
                     // 1*100/4 = 25.
-                    Object value = (UInt32)((float)(m_percent * 100) / m_sFiles.Length);
+                    Object value = (UInt32)((float)(m_nFileIndex * 100) / m_sFiles.Length);
                     if (m_send != null)
                     {
                         this.uploadBrowser.BeginInvoke(_delegate, new Object[] { value });

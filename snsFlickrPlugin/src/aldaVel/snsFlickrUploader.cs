@@ -380,21 +380,21 @@ namespace aldaVel
 		protected virtual bool continueUpload()
 		{
 			Logger.LOG.MethodEntry(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()),
-				"m_percent:{0} m_sFiles.Length:{1}", m_percent, m_sFiles.Length);
+				"m_nFileIndex:{0} m_sFiles.Length:{1}", m_nFileIndex, m_sFiles.Length);
 			OnFlickrDoneEvent onFlickrDoneEvent = new OnFlickrDoneEvent(OnFlickrPostDone);
-			// m_percent is the index of the file being uploaded, not a percentage. Incrementing it
-			// before the loop moves on from the file that just finished.
-			m_percent++;
-			while (!m_bCancel && m_percent < m_sFiles.Length)
+			// m_nFileIndex is the index of the file being uploaded. Incrementing it before the loop
+			// moves on from the file that just finished.
+			m_nFileIndex++;
+			while (!m_bCancel && m_nFileIndex < m_sFiles.Length)
 			{
-				if (UploadImage((string)m_sFiles.GetValue((long)m_percent)))
+				if (UploadImage((string)m_sFiles.GetValue((long)m_nFileIndex)))
 				{
 					if (m_send != null)
 					{
 						// Progress is the share of files already done when the next file starts.
 						// With 4 files, starting index 1 reports 25 and starting index 3 reports
 						// 75. 100 is sent only by m_Flickr_OnDone after the last file.
-						uint uPercent = ((uint)((float)(m_percent * 100) / m_sFiles.Length));
+						uint uPercent = ((uint)((float)(m_nFileIndex * 100) / m_sFiles.Length));
 						uploadBrowser.BeginInvoke(onFlickrDoneEvent, new object[] { uPercent });
 					}
 					// Returning true tells m_Flickr_OnDone that another upload thread is
@@ -402,7 +402,7 @@ namespace aldaVel
 					return true;
 				}
 				// A file that could not be started is skipped.
-				m_percent++;
+				m_nFileIndex++;
 			}
 			Logger.LOG.MethodExit(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()));
 			return false;

@@ -348,8 +348,8 @@ namespace aldaVel
         {
             float mFileOffset = (float)m_sFiles.Length;
             // Each file gets an equal share of the bar. For example, with 4 files, the second file
-            // (m_percent 1) at 50% gives 50/4 + 100/4 = 37.5, truncated to 37.
-            object iPersent = (uint)(e.ProgressPercentage / mFileOffset + (m_percent * 100) / mFileOffset);
+            // (m_nFileIndex 1) at 50% gives 50/4 + 100/4 = 37.5, truncated to 37.
+            object iPersent = (uint)(e.ProgressPercentage / mFileOffset + (m_nFileIndex * 100) / mFileOffset);
             if(m_send != null && e.ProgressPercentage >= 0 && e.ProgressPercentage <= 100)
             {
                 m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref iPersent);
@@ -371,16 +371,16 @@ namespace aldaVel
         
         protected virtual bool continueUpload()
         {
-            // m_percent is both the index of the file being sent and the progress counter. It is
-            // advanced before the bounds check.
-            m_percent++;
-            if (!m_bCancel && m_percent < m_sFiles.Length)
+            // m_nFileIndex is the index of the file being sent, from which the progress is counted.
+            // It is advanced before the bounds check.
+            m_nFileIndex++;
+            if (!m_bCancel && m_nFileIndex < m_sFiles.Length)
             {
-                if (UploadImage((string)m_sFiles.GetValue(m_percent)))
+                if (UploadImage((string)m_sFiles.GetValue(m_nFileIndex)))
                 {
-                    // This is progress at the start of file m_percent. For example, the third of 4
+                    // This is progress at the start of file m_nFileIndex. For example, the third of 4
                     // files (index 2) gives 50.
-                    object iPercent = (uint)((m_percent * 100) / m_sFiles.Length);
+                    object iPercent = (uint)((m_nFileIndex * 100) / m_sFiles.Length);
                     if (m_send != null)
                     {
                         m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref iPercent); // Progressing
@@ -483,7 +483,7 @@ namespace aldaVel
             m_twitWebClient.Headers.Set("Authorization", sHttpAuthHeader);
 
             //Init headers
-            string sPercentHttpSuffix = (m_sFiles.Length == 1 || m_percent == 0) ? "" : String.Format(" ({0})", m_percent + 1);
+            string sPercentHttpSuffix = (m_sFiles.Length == 1 || m_nFileIndex == 0) ? "" : String.Format(" ({0})", m_nFileIndex + 1);
             m_twitWebClient.Encoding = System.Text.Encoding.UTF8;
             m_twitWebClient.Headers.Set("Content-Type", String.Format("multipart/form-data; boundary={0}", boundary));
             var basicHeader = String.Format("--{0}", boundary);
@@ -553,16 +553,16 @@ namespace aldaVel
             var sContentType = this.GetContentFromPath(s_path);
 
             // Files strictly above 3145000 bytes are skipped one after another, with 413 reported
-            // for each. m_percent advances past each skipped file. If none remain, the upload ends
+            // for each. m_nFileIndex advances past each skipped file. If none remain, the upload ends
             // as finished and false is returned.
             while (image.Length > twitterMaxFileLimit)
             {
                 m_errorHandler.ReportError(this, 413);
             
-                m_percent++;
-                if (!m_bCancel && m_percent < m_sFiles.Length)
+                m_nFileIndex++;
+                if (!m_bCancel && m_nFileIndex < m_sFiles.Length)
                 {
-                    s_path = (string)m_sFiles.GetValue(m_percent);
+                    s_path = (string)m_sFiles.GetValue(m_nFileIndex);
                     sFileName = Path.GetFileName(s_path);
                     image = File.ReadAllBytes(s_path);   
                     sContentType = this.GetContentFromPath(s_path);

@@ -216,17 +216,17 @@ namespace aldaVel
 
 		protected virtual bool continueUpload()
 		{
-			LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "m_percent:{0} m_sFiles.Length:{1}",
-				m_percent, m_sFiles.Length);
-			m_percent = m_percent + 1;
+			LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "m_nFileIndex:{0} m_sFiles.Length:{1}",
+				m_nFileIndex, m_sFiles.Length);
+			m_nFileIndex = m_nFileIndex + 1;
 
 			OnTwitterDoneEvent d = new OnTwitterDoneEvent(OnTwitterPostDone);
 
-			if (false == m_bCancel && m_percent < (uint)m_sFiles.Length)
+			if (false == m_bCancel && m_nFileIndex < (uint)m_sFiles.Length)
 			{
-				if (UploadImage((string)m_sFiles.GetValue((int)m_percent)))
+				if (UploadImage((string)m_sFiles.GetValue((int)m_nFileIndex)))
 				{
-					object value = (uint)(((float)(m_percent * 100)) / (m_sFiles.Length));
+					object value = (uint)(((float)(m_nFileIndex * 100)) / (m_sFiles.Length));
 					if (null != m_send)
 					{
 						uploadBrowser.BeginInvoke(d, value);

@@ -42,7 +42,7 @@ namespace aldaVel
 			bool ret = false;
 
 			m_sFileInUpload = s_name;
-			string numberedSuffix = m_sFiles.Length == 1 || m_percent == 0 ? "" : $" ({m_percent + 1})";
+			string numberedSuffix = m_sFiles.Length == 1 || m_nFileIndex == 0 ? "" : $" ({m_nFileIndex + 1})";
 			string msg = m_status.Length > 0 ? m_status + numberedSuffix : twitMessage + numberedSuffix;
 			try
 			{
@@ -86,16 +86,16 @@ namespace aldaVel
 			m_bCancel = false;
 			string shortFileName = Path.GetFileName(s_path);
 			var image = File.ReadAllBytes(s_path);
-			LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "s_path:{0} image.Length:{1} m_percent:{2}",
-				s_path, image.Length, m_percent);
+			LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "s_path:{0} image.Length:{1} m_nFileIndex:{2}",
+				s_path, image.Length, m_nFileIndex);
 			string sImageContent = GetContentFromPath(s_path);
 			while (image.Length > twitterMaxFileLimit)
 			{
 				m_errorHandler.ReportError(this, (int)HttpStatusCode.RequestEntityTooLarge);
-				m_percent = m_percent + 1;
-				if (false == m_bCancel && m_percent < (uint)m_sFiles.Length)
+				m_nFileIndex = m_nFileIndex + 1;
+				if (false == m_bCancel && m_nFileIndex < (uint)m_sFiles.Length)
 				{
-					s_path = (string)m_sFiles.GetValue((int)m_percent);
+					s_path = (string)m_sFiles.GetValue((int)m_nFileIndex);
 					shortFileName = Path.GetFileName(s_path);
 					image = File.ReadAllBytes(s_path);
 				}
