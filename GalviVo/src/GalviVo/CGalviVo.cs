@@ -467,7 +467,7 @@ namespace GalviVo
                     {
                         // FUNC2 reports a single status character with count 1; other commands
                         // report an empty status with count 0.
-                        chars = ((char)0x07de).ToString().ToCharArray();
+                        chars = ((char)EDCID_BASE_BACK).ToString().ToCharArray();
                         size = 1;
                     }
                     else

@@ -35,7 +35,7 @@ namespace GalviVo
                 LocalConfigurationManager lcm=new LocalConfigurationManager();
                 RegistryKey rootRegKey=Microsoft.Win32.Registry.LocalMachine;
 
-                RegistryKey regResource = rootRegKey.OpenSubKey("Software\\Quavilor\\Easy Document Creator\\Resources");
+                RegistryKey regResource = rootRegKey.OpenSubKey(LocalConfigurationManager.edcResourceKey);
                 lcm.GetCurrentLanguage(ref m_sLang, regResource);
 
                 m_nRTL = lcm.GetRTL(regResource);
@@ -44,11 +44,11 @@ namespace GalviVo
             #region fill known http errors
             // Only codes with a non-empty localized text are registered; any other code falls back
             // to a generic message in ReportError.
-            loadHttpErrorFromresource(109);
-            loadHttpErrorFromresource(110);
-            loadHttpErrorFromresource(111);
-            loadHttpErrorFromresource(112);
-            loadHttpErrorFromresource(115);
+            loadHttpErrorFromresource(GalviVoResources.IDS_EDC_OBSOLETE_VERSION);
+            loadHttpErrorFromresource(GalviVoResources.IDS_INVALID_IMAGE_FORMAT);
+            loadHttpErrorFromresource(GalviVoResources.IDS_EXCEEDED_IMAGE_QUOTA);
+            loadHttpErrorFromresource(GalviVoResources.IDS_ACCOUNT_NOT_EXIST);
+            loadHttpErrorFromresource(GalviVoResources.IDS_CONNECTION_ERROR);
             loadHttpErrorFromresource( (int) HttpStatusCode.Unauthorized );
             loadHttpErrorFromresource( (int) HttpStatusCode.Forbidden );
             loadHttpErrorFromresource( (int) HttpStatusCode.RequestEntityTooLarge );
@@ -110,7 +110,7 @@ namespace GalviVo
 			}
 		}
 		/// <summary>
-		/// An unknown code shows string 108 with an empty caption, not the code itself.
+		/// An unknown code shows IDS_UPLOAD_ERROR with an empty caption, not the code itself.
 		/// </summary>
 		public void ReportError( snsPluginInterface caller, int errorCode )
 		{
@@ -121,7 +121,7 @@ namespace GalviVo
 			}
 			else
 			{
-				MessageBox(""  ,LocalString.GetString(108 ,"") );
+				MessageBox(""  ,LocalString.GetString(GalviVoResources.IDS_UPLOAD_ERROR ,"") );
 			}
 		}
 

@@ -200,7 +200,7 @@ namespace GalviVo
             LocalConfigurationManager configMgr = new LocalConfigurationManager();
             RegistryKey baseKey = Registry.LocalMachine;
             // A missing registry key gives null to GetCurrentLanguage.
-            RegistryKey registryKey = baseKey.OpenSubKey(@"Software\Quavilor\Easy Document Creator\Resources");
+            RegistryKey registryKey = baseKey.OpenSubKey(LocalConfigurationManager.edcResourceKey);
             configMgr.GetCurrentLanguage(ref retLocale, registryKey);
             registryKey.Close();
             return retLocale;

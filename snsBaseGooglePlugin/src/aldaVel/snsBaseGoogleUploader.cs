@@ -278,7 +278,7 @@ namespace aldaVel{
         protected bool TryLoadGoogleTokenFromProperties(){
             Object value = 0;
             IntPtr intPtr = new IntPtr();
-            string sKeyName = "boot.save.sns.googledocs.refresh_token";
+            string sKeyName = CGalviVo.EDCPR_BOOT_SAVE_GOOGLEDOCS_REFRESH_TOKEN;
 
             // A stored refresh token is loaded only when no auth data exists yet. A return value
             // of 0 from Read is treated as success.
@@ -409,7 +409,7 @@ namespace aldaVel{
             // index 1 at 50% gives 50/4 + 100/4 = 37.5, which the uint cast makes 37.
             object value = (uint)(((uint)e.ProgressPercentage/fileCount) + ((uint)(m_nFileIndex*100) / fileCount) );
             if (m_send != null){
-                m_send.OnChange( CGalviVo.GUID_EDCPBase, "base.scale", ref value);
+                m_send.OnChange( CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref value);
             }
         }
 
@@ -435,7 +435,7 @@ namespace aldaVel{
                     // index 2 it is 2*100/4 = 50.
                     object value = (uint)(((float)(m_nFileIndex*100) / m_sFiles.Length));
                     if ( m_send != null ){
-                        m_send.OnChange( CGalviVo.GUID_EDCPBase, "base.scale", ref value);
+                        m_send.OnChange( CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref value);
                         m_send.Refresh();
                     }
                 }
@@ -461,26 +461,26 @@ namespace aldaVel{
             // Any exception outside the LoggedException family keeps this default code.
             // ServiceUnavailableException is tested before the general authentication case so it
             // gets its own code.
-            err = 108;//CSUPLOAD_FAIL Reason:: you Need to login 
+            err = GalviVoResources.IDS_UPLOAD_ERROR;//CSUPLOAD_FAIL Reason:: you Need to login 
             //Special errorhandling as Google has some generic Errors. We first try to find concrete (Authentication) errors and
             //  on fail get more generic ones.
             if (ex is LoggedException){
                 if(ex is AuthenticationException){
                     if (ex is ServiceUnavailableException){
-                        err = 503; //CSUPLOAD_FAIL Reason:: Not available
+                        err = GalviVoResources.IDS_HTTP_ERROR_503; //CSUPLOAD_FAIL Reason:: Not available
                     }else if( ex is CaptchaRequiredException){
                             //this is expected by Google, needs to be displayed in Browser to get further data from User! (zeichkey/image of captcha must be saved
                             // to allow continued login)
                             return;
                     }else{
-                        err = 401; //CSUPLOAD_FAIL Reason:: Login wrong
+                        err = GalviVoResources.IDS_HTTP_ERROR_401; //CSUPLOAD_FAIL Reason:: Login wrong
                     }
                     
                 }
                 // This test runs after the authentication branch, so it overrides any code set
                 // there when the exception is also a GDataRequestException.
                 if (ex is GDataRequestException){
-                    err = 403; //CSUPLOAD_FAIL Network error
+                    err = GalviVoResources.IDS_HTTP_ERROR_403; //CSUPLOAD_FAIL Network error
                 }
             }
             m_errorHandler.ReportError( this, err);

@@ -341,7 +341,7 @@ namespace aldaVel
 					// A user exception whose message is exactly "Resource.data.size" is reported
 					// as code 413. Every other message is passed through as text.
 					if( userExc.Message.Equals( "Resource.data.size")) {
-						m_errorHandler.ReportError( this, 413);
+						m_errorHandler.ReportError( this, GalviVoResources.IDS_HTTP_ERROR_413);
 					} else {
 						m_errorHandler.ReportError( this, userExc.Message);
 					}
@@ -383,7 +383,7 @@ namespace aldaVel
 					Evernote.EDAM.UserStore.Constants.EDAM_VERSION_MINOR);
 				if (!versionOK) {
 					// Code 109 is reported when the service rejects this client's API version.
-					m_errorHandler.ReportError( this, 109);
+					m_errorHandler.ReportError( this, GalviVoResources.IDS_EDC_OBSOLETE_VERSION);
 					return false;
 				}
 
@@ -476,7 +476,7 @@ namespace aldaVel
 				} catch ( Evernote.EDAM.Error.EDAMUserException userExc ) {
 					Trace.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), userExc.Message);
 					if( userExc.Message.Equals( "Resource.data.size")) {
-						m_errorHandler.ReportError( this, 413);
+						m_errorHandler.ReportError( this, GalviVoResources.IDS_HTTP_ERROR_413);
 					} else {
 						m_errorHandler.ReportError( this, userExc.Message);
 					}
@@ -500,7 +500,7 @@ namespace aldaVel
 
 			try {
 				if (m_send != null) {
-					m_send.OnChange( GalviVo.CGalviVo.GUID_EDCPBase, "base.scale", ref value);
+					m_send.OnChange( GalviVo.CGalviVo.GUID_EDCPBase, GalviVo.CGalviVo.EDCPR_BASE_SCALE, ref value);
 					// Progress goes to the host as 0 to 99 while files remain. The value 100 is
 					// sent only after the last file, so 100 means the whole batch is done.
 					uint percent = (uint)value; // 0~99 : 100
@@ -567,7 +567,7 @@ namespace aldaVel
 
 		private void ProcessException( Exception ex) {
 			// Code 108 is reported no matter which exception is passed in.
-			int descriptionID = 108;
+			int descriptionID = GalviVoResources.IDS_UPLOAD_ERROR;
 			m_errorHandler.ReportError( this, descriptionID);
 		}
 

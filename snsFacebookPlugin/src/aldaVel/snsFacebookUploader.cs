@@ -148,7 +148,7 @@ namespace aldaVel
                     if (m_send != null)
                     {
                         object oToken = (object)this.m_sToken;
-                        m_send.Write("boot.save.facebook.token", ref oToken);
+                        m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_FACEBOOK_TOKEN, ref oToken);
                     }
                     // With a fresh token, finds or creates the default album and navigates the
                     // browser to it; it also sets m_bLoggedIn.
@@ -266,7 +266,7 @@ namespace aldaVel
 
             // A zero return is treated as a successful read; the value is taken only if it is a
             // non-empty string.
-            if (send.Read("boot.save.facebook.token", ref objValue, IntPtr.Zero) == 0)
+            if (send.Read(CGalviVo.EDCPR_BOOT_SAVE_FACEBOOK_TOKEN, ref objValue, IntPtr.Zero) == 0)
             {
                 string sValue = "";
                 if (objValue.GetType().IsInstanceOfType((object)sValue))
@@ -477,7 +477,7 @@ namespace aldaVel
                 {
                     if (value.GetType() == typeof(UInt32))
                     {
-                        m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref value);
+                        m_send.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref value);
                         UInt32 Value = (UInt32)value;
                         // 100 percent, or a user cancel, ends the upload session and redraws the
                         // browser.
@@ -612,25 +612,25 @@ namespace aldaVel
         {
             // The exception type picks the code passed to the error handler; later checks override
             // earlier ones, and 108 is the fallback for any other type.
-            int nCode = 108;
+            int nCode = GalviVoResources.IDS_UPLOAD_ERROR;
 
             if (ex is Facebook.FacebookApiException)
             {
-                nCode = 503;
+                nCode = GalviVoResources.IDS_HTTP_ERROR_503;
             }
             if (ex is Facebook.FacebookOAuthException)
             {
-                nCode = 401;
+                nCode = GalviVoResources.IDS_HTTP_ERROR_401;
             }
             if (ex is Facebook.FacebookApiLimitException)
             {
-                nCode = 111;
+                nCode = GalviVoResources.IDS_EXCEEDED_IMAGE_QUOTA;
             }
             // A FacebookAPIException of type "Server Error" is reported as 503, matching
             // FacebookApiException.
             if (ex is Facebook.FacebookAPIException && (((Facebook.FacebookAPIException)ex).Type).Equals("Server Error"))
             {
-                nCode = 503;
+                nCode = GalviVoResources.IDS_HTTP_ERROR_503;
             }
 
             m_errorHandler.ReportError(this, nCode);

@@ -146,7 +146,7 @@ namespace aldaVel
 		{
 			// Only a redirect to the registered callback address carries the verifier. Other pages
 			// skip the token exchange.
-			int nIndex = sUrl.IndexOf("quavilor.com/edc");
+			int nIndex = sUrl.IndexOf(edcCallbackUrlBase);
             Logger.LOG.MethodEntry(GetCompleteFunctionName(MethodInfo.GetCurrentMethod()), "sUrl:{0} index:{1}", sUrl, nIndex);
 
 			if (nIndex >= 0)
@@ -275,7 +275,7 @@ namespace aldaVel
 			{
 				if (m_Flickr != null && !e.HasError)
 					m_Flickr.PhotosDelete(e.Result);
-				uint uPercent = 100;
+				uint uPercent = ExceptionMessage.SUCCESS;
 
 				if (m_send != null)
 				{
@@ -293,7 +293,7 @@ namespace aldaVel
                     return;
                 }
 
-                uint uPercent = 100;
+                uint uPercent = ExceptionMessage.SUCCESS;
 					
 				if (m_send != null)
 				{
@@ -313,16 +313,16 @@ namespace aldaVel
                         // EDC sends invalid information about specifing particular directory
                         // such as Desktop and Books.
                         if (!continueUpload() && m_send != null)
-                            uploadBrowser.BeginInvoke(onFlickrDoneEvent, new object[] { (uint)100 });
+                            uploadBrowser.BeginInvoke(onFlickrDoneEvent, new object[] { ExceptionMessage.SUCCESS });
                         break;
                     case 3:
-                        m_errorHandler.ReportError(this, 108);
+                        m_errorHandler.ReportError(this, GalviVoResources.IDS_UPLOAD_ERROR);
                         break;
                     case 5:
-                        m_errorHandler.ReportError(this, 110);
+                        m_errorHandler.ReportError(this, GalviVoResources.IDS_INVALID_IMAGE_FORMAT);
                         break;
                     case 6:
-                        m_errorHandler.ReportError(this, 111);
+                        m_errorHandler.ReportError(this, GalviVoResources.IDS_EXCEEDED_IMAGE_QUOTA);
                         break;
                     default:
                         // Any other service code is turned into an exception so it goes through
@@ -343,7 +343,7 @@ namespace aldaVel
 				{
 					// The progress value goes to the host by reference before it is read back, so
 					// the check below uses whatever the host leaves in value.
-					m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref value);
+					m_send.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref value);
 					uint uPercent = (uint)value;
 
                     // The batch is closed when value equals ExceptionMessage.SUCCESS or when a
@@ -417,24 +417,24 @@ namespace aldaVel
 				ex is UserNotFoundException)
 			{
 				// User blocked my application from accessing account.
-				m_errorHandler.ReportError(this, 401);
+				m_errorHandler.ReportError(this, GalviVoResources.IDS_HTTP_ERROR_401);
 			}
 			else if (ex is MissingSignatureException ||
 				ex is MethodNotFoundException ||
 				ex is InvalidApiKeyException ||
                 ex is BadUrlFoundException)
 			{
-				m_errorHandler.ReportError(this, 109);
+				m_errorHandler.ReportError(this, GalviVoResources.IDS_EDC_OBSOLETE_VERSION);
 			}
 			else if (ex is ServiceUnavailableException)
 			{
-				m_errorHandler.ReportError(this, 500);
+				m_errorHandler.ReportError(this, GalviVoResources.IDS_HTTP_ERROR_500);
 			}
 			else
 			{
 				// Cannot specify particular reason for another FlickrException occurrences.
 				// Just know there is exception in using Flickr.net API.
-				m_errorHandler.ReportError(this, 108);
+				m_errorHandler.ReportError(this, GalviVoResources.IDS_UPLOAD_ERROR);
 			}
 		}
 
@@ -480,7 +480,7 @@ namespace aldaVel
                     // authorisation completes.
                     m_sFlickrPhotos = "";
 
-                    m_flickrRequestToken = m_Flickr.OAuthGetRequestToken("http://www.quavilor.com/edc");
+                    m_flickrRequestToken = m_Flickr.OAuthGetRequestToken(edcCallbackUrl);
                     // Delete permission is requested because cancelling removes the photo that has
                     // already been uploaded.
                     string sUrl = m_Flickr.OAuthCalculateAuthorizationUrl(m_flickrRequestToken.Token, AuthLevel.Delete);

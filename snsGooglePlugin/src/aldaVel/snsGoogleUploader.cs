@@ -117,10 +117,10 @@ namespace aldaVel
                             m_GoogleDocsService = new DocumentsService("anonymous");
                         }
 
-                        m_reqGoogleDocsFactory = new GOAuth2RequestFactory("docs", "Easy Document Creator", m_googleoauthparams);
+                        m_reqGoogleDocsFactory = new GOAuth2RequestFactory("docs", googleConsumerName, m_googleoauthparams);
                         m_reqGoogleDocsFactory.UseSSL = true;
 
-                        OAuth2Authenticator auth = new OAuth2Authenticator("Easy Document Creator", m_GoogleOAuthAccessParameters);
+                        OAuth2Authenticator auth = new OAuth2Authenticator(googleConsumerName, m_GoogleOAuthAccessParameters);
 
                         DocumentEntry de = new DocumentEntry();
                         de.Title.Text = s_name;

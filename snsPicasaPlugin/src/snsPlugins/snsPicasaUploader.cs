@@ -156,7 +156,7 @@ namespace snsPlugins
                         parameters.TokenExpiry = DateTime.Now.AddSeconds(m_googleAuthData.expires_in);
                         parameters.TokenType = m_googleAuthData.token_type;
 
-                        m_reqPicasaFactory = new GOAuth2RequestFactory("lh2", "Easy Document Creator", parameters);
+                        m_reqPicasaFactory = new GOAuth2RequestFactory("lh2", googleConsumerName, parameters);
                         m_reqPicasaFactory.AccountType = "google";
                         m_reqPicasaFactory.UseSSL = true;
                         m_reqPicasaFactory.Timeout = 100000;
@@ -174,7 +174,7 @@ namespace snsPlugins
 
                     // Stays "default" when no album page was visited or no listed album URL
                     // matches.
-                    String s_album_id = "default";
+                    String s_album_id = googleDefaultAlbum;
 
                         if (m_sCurrAlbum.Length > 0)
                         {
@@ -258,7 +258,7 @@ namespace snsPlugins
                 {
                     newState = LoginStatus.TRIED_IN;
                 }
-                if (urlIncoming.Contains("accounts.google.com/o/oauth2/postmessageRelay?parent="))
+                if (urlIncoming.Contains(PicasaLoginSuccess))
                 {
                     newState = LoginStatus.LOGGED_ID;
                 }
@@ -280,7 +280,7 @@ namespace snsPlugins
                 newState = LoginStatus.INITIAL;
                 // access_type=offline asks for a refresh token, and approval_prompt=force shows
                 // the consent screen again.
-                String sAuthUrl = String.Format("https://accounts.google.com/o/oauth2/auth?scope={0}&state=%2Fprofile&redirect_uri={1}&response_type=code&client_id={2}&approval_prompt=force&access_type=offline", "https://docs.google.com/feeds+https://picasaweb.google.com/data", "http://www.docsender.example/edc", "YOUR_CLIENT_ID.apps.googleusercontent.com");
+                String sAuthUrl = String.Format(googleO2AuthEndPointPattern, "https://docs.google.com/feeds+https://picasaweb.google.com/data", "http://www.docsender.example/edc", "YOUR_CLIENT_ID.apps.googleusercontent.com");
                 uploadBrowser.Navigate(sAuthUrl);
             }
             // The sender is refreshed only when the state actually changes.

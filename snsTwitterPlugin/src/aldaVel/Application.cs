@@ -84,7 +84,7 @@ namespace aldaVel
                 }
 
                 // If the request token cannot be obtained, twitUri stays about:blank.
-                System.Uri twitUri = new System.Uri("about:blank");
+                System.Uri twitUri = new System.Uri(blankUrl);
                 try
                 {
                     //Send request to get the request token
@@ -153,7 +153,7 @@ namespace aldaVel
             {
                 // The search starts after the callback URL, so only a verifier that follows it is
                 // taken.
-                twitVerifierIndex = sUrl.IndexOf("oauth_verifier=", twitVerifierIndex + 1);
+                twitVerifierIndex = sUrl.IndexOf(oauthVerifier, twitVerifierIndex + 1);
                 if (twitVerifierIndex >= 0)
                 {
                     // The verifier is exchanged only while no access token is held. A callback
@@ -164,7 +164,7 @@ namespace aldaVel
                         var twitVerifierIndexEnd = sUrl.IndexOf("&", twitVerifierIndex + 1);
                         // For example, "...edc?oauth_token=a&oauth_verifier=xyz&x=1" gives "xyz".
                         // When no '&' follows, the rest of the URL is taken.
-                        var twitVerifier = sUrl.Substring(twitVerifierIndex + "oauth_verifier=".Length, (twitVerifierIndexEnd < 0 ? sUrl.Length : twitVerifierIndexEnd) - twitVerifierIndex - "oauth_verifier=".Length);
+                        var twitVerifier = sUrl.Substring(twitVerifierIndex + oauthVerifier.Length, (twitVerifierIndexEnd < 0 ? sUrl.Length : twitVerifierIndexEnd) - twitVerifierIndex - oauthVerifier.Length);
 
                         //Now make a request for the access token using the request token and the verifier
                         m_twitAccessToken = Twitterizer.OAuthUtility.GetAccessToken(twitConsumerKey, twitConsumerSecret, m_twitRequestToken.Token, twitVerifier);
@@ -174,17 +174,17 @@ namespace aldaVel
                             // These four keys are the ones TryLoadTwitterTokenFromProperties reads
                             // back. It accepts them only when all reads succeed.
                             object twitTokenToSave = m_twitAccessToken.Token.ToString();
-                            m_send.Write("boot.save.twitter.token", ref twitTokenToSave);
+                            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_TOKEN, ref twitTokenToSave);
 
                             twitTokenToSave = m_twitAccessToken.TokenSecret.ToString();
-                            m_send.Write("boot.save.twitter.secret", ref twitTokenToSave);
+                            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_SECRET, ref twitTokenToSave);
 
                             twitTokenToSave = m_twitAccessToken.ScreenName.ToString();
-                            m_send.Write("boot.save.twitter.name", ref twitTokenToSave);
+                            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_SCREENNAME, ref twitTokenToSave);
 
                             // Twitter user ids are 64-bit, so the id is kept as a long.
                             twitTokenToSave = (long)m_twitAccessToken.UserId;
-                            m_send.Write("boot.save.twitter.userid", ref twitTokenToSave);
+                            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_USERID, ref twitTokenToSave);
                         }
                     }
                     
@@ -229,7 +229,7 @@ namespace aldaVel
             {
                 // A return value of 0 is treated as a successful read. Any other result, or any
                 // exception, leaves m_twitAccessToken unchanged and returns false.
-                if (m_send.Read("boot.save.twitter.token", ref token, nullValue) == 0)
+                if (m_send.Read(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_TOKEN, ref token, nullValue) == 0)
                 {
                     OAuthTokenResponse tkn = new OAuthTokenResponse();
                     string stringValue = "";
@@ -242,16 +242,16 @@ namespace aldaVel
                         if (stringValue.Length > 0)
                         {
                             tkn.Token = stringValue;
-                            if (m_send.Read("boot.save.twitter.secret", ref token, nullValue) == 0 &&
+                            if (m_send.Read(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_SECRET, ref token, nullValue) == 0 &&
                                 token.GetType().IsInstanceOfType(stringValue))
                             {
                                 stringValue = (string)token;
                                 tkn.TokenSecret = stringValue;
-                                if (m_send.Read("boot.save.twitter.name", ref token, nullValue) == 0 &&
+                                if (m_send.Read(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_SCREENNAME, ref token, nullValue) == 0 &&
                                     token.GetType().IsInstanceOfType(stringValue))
                                 {
                                     tkn.ScreenName = (string)token;
-                                    if (m_send.Read("boot.save.twitter.userid", ref token, nullValue) == 0)
+                                    if (m_send.Read(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_USERID, ref token, nullValue) == 0)
                                     {
                                         // The user id is stored as an int and converted through
                                         // its string form to decimal.
@@ -305,11 +305,11 @@ namespace aldaVel
             // Values are overwritten with empty strings and 0 rather than removed. The loader's
             // Length > 0 check then treats them as no saved token.
             object twitTokenToSave = String.Empty;
-            m_send.Write("boot.save.twitter.token", ref twitTokenToSave);
-            m_send.Write("boot.save.twitter.secret", ref twitTokenToSave);
-            m_send.Write("boot.save.twitter.name", ref twitTokenToSave);
+            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_TOKEN, ref twitTokenToSave);
+            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_SECRET, ref twitTokenToSave);
+            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_SCREENNAME, ref twitTokenToSave);
             twitTokenToSave = 0;
-            m_send.Write("boot.save.twitter.userid", ref twitTokenToSave);
+            m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_TWITTER_USERID, ref twitTokenToSave);
 
             m_twitAccessToken = null;
         }
@@ -352,7 +352,7 @@ namespace aldaVel
             object iPersent = (uint)(e.ProgressPercentage / mFileOffset + (m_nFileIndex * 100) / mFileOffset);
             if(m_send != null && e.ProgressPercentage >= 0 && e.ProgressPercentage <= 100)
             {
-                m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref iPersent);
+                m_send.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref iPersent);
             }
         }
 
@@ -383,7 +383,7 @@ namespace aldaVel
                     object iPercent = (uint)((m_nFileIndex * 100) / m_sFiles.Length);
                     if (m_send != null)
                     {
-                        m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref iPercent); // Progressing
+                        m_send.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref iPercent); // Progressing
                         m_send.Refresh();
                     }
                     
@@ -557,7 +557,7 @@ namespace aldaVel
             // as finished and false is returned.
             while (image.Length > twitterMaxFileLimit)
             {
-                m_errorHandler.ReportError(this, 413);
+                m_errorHandler.ReportError(this, GalviVoResources.IDS_HTTP_ERROR_413);
             
                 m_nFileIndex++;
                 if (!m_bCancel && m_nFileIndex < m_sFiles.Length)

@@ -63,7 +63,7 @@ namespace aldaVel
                 m_bLoggedIn = false;
                 twitterServiceProvider = new TwitterServiceProvider(twitConsumerKey, twitConsumerSecret);
 
-                twitOauthToken = twitterServiceProvider.OAuthOperations.FetchRequestTokenAsync("http://www.quavilor.com/edc", null).Result;
+                twitOauthToken = twitterServiceProvider.OAuthOperations.FetchRequestTokenAsync(edcCallbackUrl, null).Result;
 
                 string link = twitterServiceProvider.OAuthOperations.BuildAuthorizeUrl(twitOauthToken.Value, null);
                 
@@ -96,18 +96,18 @@ namespace aldaVel
 
 		public override void ProcessAutorizedURL(string sUrl)
 		{
-			int startIndex = sUrl.IndexOf("http://www.quavilor.com/edc");
+			int startIndex = sUrl.IndexOf(edcCallbackUrl);
 
 			LOG.MethodEntry(GetCompleteFunctionName(MethodBase.GetCurrentMethod()), "sUrl:{0} index:{1}",
 				sUrl, startIndex);
 
 			if (startIndex >= 0)
 			{
-				startIndex = sUrl.IndexOf("oauth_verifier=", startIndex+1);
+				startIndex = sUrl.IndexOf(oauthVerifier, startIndex+1);
 				if( startIndex >= 0 )
 				{
 					int nextIndexSeparator = sUrl.IndexOf("&", startIndex + 1);
-					string sOauthVerifier = sUrl.Substring(startIndex + "oauth_verifier=".Length, (nextIndexSeparator < 0 ? sUrl.Length : nextIndexSeparator) - startIndex - "oauth_verifier=".Length);
+					string sOauthVerifier = sUrl.Substring(startIndex + oauthVerifier.Length, (nextIndexSeparator < 0 ? sUrl.Length : nextIndexSeparator) - startIndex - oauthVerifier.Length);
 
 					AuthorizedRequestToken requestToken = new AuthorizedRequestToken(twitOauthToken, sOauthVerifier);
 
@@ -186,7 +186,7 @@ namespace aldaVel
 				{
 					if (value.GetType() == typeof(uint))
 					{
-						m_send.OnChange(CGalviVo.GUID_EDCPBase, "base.scale", ref value);
+						m_send.OnChange(CGalviVo.GUID_EDCPBase, CGalviVo.EDCPR_BASE_SCALE, ref value);
 						uint percentDone = (uint)value;
 						if ((100 == percentDone) || (m_bCancel == true))
 						{
