@@ -281,7 +281,7 @@ namespace GalviVo
             {
                 string temp = "";
                 new LocalString(GalviVoResources.IDS_UPLOAD, ref temp);
-                pVar = (object)temp;
+                pVar = temp;
                 return NOERROR;
             }
             if (m_prop != null)

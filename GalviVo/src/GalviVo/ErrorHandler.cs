@@ -83,18 +83,18 @@ namespace GalviVo
                     {
                         MessageBox(string.Format("HTTP error with code: {0}",
                             (int) resp.StatusCode),
-                            ex.Message.ToString());
+                            ex.Message);
                     }
                 }
                 else
                 {
                     MessageBox("Non HTTP response exception:",
-                        ex.Message.ToString());
+                        ex.Message);
                 }
             }
             else
             {
-                MessageBox( "Non HTTP protocol web exception:", ex.Message.ToString());
+                MessageBox( "Non HTTP protocol web exception:", ex.Message);
             }
         }
 
@@ -106,7 +106,7 @@ namespace GalviVo
 			}
 			else
 			{
-                MessageBox(ConstructCaption(caller), ex.Message.ToString());
+                MessageBox(ConstructCaption(caller), ex.Message);
 			}
 		}
 		/// <summary>
@@ -147,10 +147,9 @@ namespace GalviVo
 		{
 			EDCInfoClass objEDC=new EDCInfoClass();
 			IEDCDispatch iEDC=(IEDCDispatch)objEDC;
-			IntPtr myHandle = IntPtr.Zero;
 			try
             {
-                iEDC.DoMessage(MainHandle, message, caption, 500, 0x20000, myHandle);
+                iEDC.DoMessage(MainHandle, message, caption, 500, 0x20000, IntPtr.Zero);
             }
             catch (Exception)
             {

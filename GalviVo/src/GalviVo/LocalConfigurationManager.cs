@@ -63,7 +63,7 @@ namespace GalviVo
                 // The list is read as colon-separated codes, with each code followed by ':'. A
                 // return of zero means nothing was written, so the loop is skipped and the
                 // registry values are used.
-                uint brt = GetPreferredUILanguagesListW((uint)SSMUI_CHAR_LANGS, pwszLanguagesBuffer);
+                uint brt = GetPreferredUILanguagesListW(SSMUI_CHAR_LANGS, pwszLanguagesBuffer);
                 if (brt != 0) {
                     int idxStop = -1;
                     int idxStart = 0;

@@ -107,9 +107,7 @@ namespace aldaVel
 
             public byte[] InvokePostSync()
             {
-                Byte[] rb = this.ConstructRawQuery();
-                byte[] ab = client.UploadData(new Uri(m_uri), rb);
-                return ab;
+                return client.UploadData(new Uri(m_uri), ConstructRawQuery());
             }
 
             /// <summary>
@@ -308,8 +306,7 @@ namespace aldaVel
                  if (end_index < 0)
                      end_index = url.Length;
 
-                 string value = url.Substring(start_index + param.Length, end_index - start_index - param.Length);
-                 return value;
+                 return url.Substring(start_index + param.Length, end_index - start_index - param.Length);
              }
             
             return string.Empty;

@@ -277,12 +277,10 @@ namespace aldaVel{
         /// </summary>
         protected bool TryLoadGoogleTokenFromProperties(){
             Object value = 0;
-            IntPtr intPtr = new IntPtr();
-            string sKeyName = CGalviVo.EDCPR_BOOT_SAVE_GOOGLEDOCS_REFRESH_TOKEN;
 
             // A stored refresh token is loaded only when no auth data exists yet. A return value
             // of 0 from Read is treated as success.
-            if ((m_googleAuthData == null) && (m_send.Read(sKeyName, ref value, intPtr ) == 0u)){
+            if ((m_googleAuthData == null) && (m_send.Read(CGalviVo.EDCPR_BOOT_SAVE_GOOGLEDOCS_REFRESH_TOKEN, ref value, IntPtr.Zero ) == 0u)){
                 m_googleAuthData = new GoogleAuthData();
                 // Only the refresh token is filled in. The access token stays null until
                 // ObtainNewGoogleAccessToken succeeds.
@@ -429,7 +427,7 @@ namespace aldaVel{
             // m_sFiles.Length and the method returns false, which the caller takes as "all files
             // done".
             m_nFileIndex++;
-            if (( m_bCancel == false) && ( (uint)m_nFileIndex < m_sFiles.Length)){
+            if (( m_bCancel == false) && ( m_nFileIndex < m_sFiles.Length)){
                 if ( UploadImage( (string)m_sFiles.GetValue(m_nFileIndex)) ){
                     // This is the bar value once file m_nFileIndex has started. With 4 files and
                     // index 2 it is 2*100/4 = 50.

@@ -269,7 +269,7 @@ namespace aldaVel
 			if( !m_accessToken.Equals( string.Empty)) {
 				try {
 					//create a notestore instance by using the given access token and notestore url
-					Uri noteStoreUrl = new Uri ((string)m_noteStoreURL);
+					Uri noteStoreUrl = new Uri (m_noteStoreURL);
 					TTransport noteStoreTransport = new THttpClient (noteStoreUrl);
 					TProtocol noteStoreProtocol = new TBinaryProtocol (noteStoreTransport);
 					NoteStore.Client noteStore = new NoteStore.Client (noteStoreProtocol);
@@ -291,19 +291,15 @@ namespace aldaVel
 
 					//create a new Resource
 
-					//get the byte[] value of the selected file
-					byte[] buffer;
-					buffer = image;
-
 					//get MD5 checksum of the file
 					MD5CryptoServiceProvider crypto = new MD5CryptoServiceProvider ();
-					byte[] ourImageHash = crypto.ComputeHash (buffer);
+					byte[] ourImageHash = crypto.ComputeHash (image);
 
 					//create a new Data object and set the body of the file as its value
 					Data resourceData = new Data ();
-					resourceData.Size = buffer.Length;
+					resourceData.Size = image.Length;
 					resourceData.BodyHash = ourImageHash;
-					resourceData.Body = buffer;
+					resourceData.Body = image;
 
 					//create a new Resource object and specify the file type
 					Resource resource = new Resource ();
@@ -423,7 +419,7 @@ namespace aldaVel
 				// The default notebook is fetched only when none is cached, then shown in the
 				// browser.
 				if( m_currentNotebook.Equals(string.Empty)) {
-					Uri noteStoreUrl = new Uri( (string)m_noteStoreURL);
+					Uri noteStoreUrl = new Uri( m_noteStoreURL);
 					TTransport noteStoreTransport = new THttpClient(noteStoreUrl);
 					TProtocol noteStoreProtocol = new TBinaryProtocol( noteStoreTransport);
 					NoteStore.Client noteStore = new NoteStore.Client( noteStoreProtocol);
@@ -543,7 +539,7 @@ namespace aldaVel
 			// m_nFileIndex is used as the index of the next file and is incremented before this
 			// check. Index 0 is never picked here, and the batch stops once the index reaches the
 			// file count or m_bCancel is set.
-			if( m_bCancel == false && (ulong)m_nFileIndex < (ulong)m_sFiles.Length ) {
+			if( m_bCancel == false && m_nFileIndex < m_sFiles.Length ) {
 				if( UploadImage( (string)m_sFiles.GetValue( m_nFileIndex))) {
 					// This is the share of files already handed to UploadImage. For example, with
 					// 4 files, m_nFileIndex 1 gives 1*100/4 = 25. Because m_nFileIndex is below the file
@@ -567,8 +563,7 @@ namespace aldaVel
 
 		private void ProcessException( Exception ex) {
 			// Code 108 is reported no matter which exception is passed in.
-			int descriptionID = GalviVoResources.IDS_UPLOAD_ERROR;
-			m_errorHandler.ReportError( this, descriptionID);
+			m_errorHandler.ReportError( this, GalviVoResources.IDS_UPLOAD_ERROR);
 		}
 
 		private string ExtractParameterFromURL( string url, string param, int start_index) {
@@ -592,8 +587,7 @@ namespace aldaVel
 					end_index = url.Length;
 				}
 
-				string value = url.Substring( start_index + param.Length, end_index - start_index - param.Length);
-				return value;
+				return url.Substring( start_index + param.Length, end_index - start_index - param.Length);
 			}
 
 			// A missing parameter returns an empty string, and callers treat that as absent.

@@ -147,7 +147,7 @@ namespace aldaVel
                     this.m_sToken = strGet.Substring(accessToken.Length, (strGet.Length - accessToken.Length));
                     if (m_send != null)
                     {
-                        object oToken = (object)this.m_sToken;
+                        object oToken = this.m_sToken;
                         m_send.Write(CGalviVo.EDCPR_BOOT_SAVE_FACEBOOK_TOKEN, ref oToken);
                     }
                     // With a fresh token, finds or creates the default album and navigates the
@@ -262,14 +262,14 @@ namespace aldaVel
         // Token loading for settings, not used anymore
         private bool TryLoadFacebookTokenfromProperties(CGalviVo send)
         {
-            object objValue = (Int32)0;
+            object objValue = 0;
 
             // A zero return is treated as a successful read; the value is taken only if it is a
             // non-empty string.
             if (send.Read(CGalviVo.EDCPR_BOOT_SAVE_FACEBOOK_TOKEN, ref objValue, IntPtr.Zero) == 0)
             {
                 string sValue = "";
-                if (objValue.GetType().IsInstanceOfType((object)sValue))
+                if (objValue.GetType().IsInstanceOfType(sValue))
                 {
                     sValue = (string)objValue;
                     if (sValue.Length > 0)
@@ -542,7 +542,7 @@ namespace aldaVel
             {
                 if (e.Error != null)
                 {
-                    m_errorHandler.ReportError(this, e.Error.Message.ToString());
+                    m_errorHandler.ReportError(this, e.Error.Message);
                     // An error is reported and marked as a failure, but the queue still moves on
                     // to the next file.
                     this.uploadBrowser.BeginInvoke(_delegate, new Object[] { false });

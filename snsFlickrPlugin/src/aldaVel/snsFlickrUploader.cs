@@ -387,7 +387,7 @@ namespace aldaVel
 			m_nFileIndex++;
 			while (!m_bCancel && m_nFileIndex < m_sFiles.Length)
 			{
-				if (UploadImage((string)m_sFiles.GetValue((long)m_nFileIndex)))
+				if (UploadImage((string)m_sFiles.GetValue(m_nFileIndex)))
 				{
 					if (m_send != null)
 					{

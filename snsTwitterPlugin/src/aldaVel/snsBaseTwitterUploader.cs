@@ -67,7 +67,7 @@ namespace aldaVel
 
                 string link = twitterServiceProvider.OAuthOperations.BuildAuthorizeUrl(twitOauthToken.Value, null);
                 
-                NavigateTo(link.ToString());
+                NavigateTo(link);
             }
             catch
             {
@@ -149,10 +149,8 @@ namespace aldaVel
 
 			if (m_bUploadCanceled)
 			{
-				var tweet = tweetResponse;
-
 				// This runs on a pool thread, so the browser is driven on its own thread.
-				var response = twitter.TimelineOperations.DeleteStatusAsync(tweet.ID)
+				var response = twitter.TimelineOperations.DeleteStatusAsync(tweetResponse.ID)
 					.ContinueWith(deleteTask => uploadBrowser.BeginInvoke(new MethodInvoker(uploadBrowser.Refresh)));
 				m_bUploadCanceled = false;
 				m_bUploadInProgress = false;
@@ -222,9 +220,9 @@ namespace aldaVel
 
 			OnTwitterDoneEvent d = new OnTwitterDoneEvent(OnTwitterPostDone);
 
-			if (false == m_bCancel && m_nFileIndex < (uint)m_sFiles.Length)
+			if (false == m_bCancel && m_nFileIndex < m_sFiles.Length)
 			{
-				if (UploadImage((string)m_sFiles.GetValue((int)m_nFileIndex)))
+				if (UploadImage((string)m_sFiles.GetValue(m_nFileIndex)))
 				{
 					object value = (uint)(((float)(m_nFileIndex * 100)) / (m_sFiles.Length));
 					if (null != m_send)

@@ -93,9 +93,9 @@ namespace aldaVel
 			{
 				m_errorHandler.ReportError(this, (int)HttpStatusCode.RequestEntityTooLarge);
 				m_nFileIndex = m_nFileIndex + 1;
-				if (false == m_bCancel && m_nFileIndex < (uint)m_sFiles.Length)
+				if (false == m_bCancel && m_nFileIndex < m_sFiles.Length)
 				{
-					s_path = (string)m_sFiles.GetValue((int)m_nFileIndex);
+					s_path = (string)m_sFiles.GetValue(m_nFileIndex);
 					shortFileName = Path.GetFileName(s_path);
 					image = File.ReadAllBytes(s_path);
 				}
