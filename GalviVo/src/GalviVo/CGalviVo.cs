@@ -169,7 +169,7 @@ namespace GalviVo
 
         public void StopProgress()
         {
-            m_form.DoStopPogress();
+            m_form.DoStopProgress();
         }
         /// <summary>
         /// IEDCNotify 구현

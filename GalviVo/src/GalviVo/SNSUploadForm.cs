@@ -93,10 +93,10 @@ namespace GalviVo
             }
         }
 
-        public void DoStopPogress()
+        public void DoStopProgress()
         {
             if (InvokeRequired && IsHandleCreated)
-                BeginInvoke(new MethodInvoker(DoStopPogress));
+                BeginInvoke(new MethodInvoker(DoStopProgress));
             else
                 UseWaitCursor = false;
         }

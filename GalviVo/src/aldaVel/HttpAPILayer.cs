@@ -288,8 +288,8 @@ namespace aldaVel
         /// <returns></returns>
         public static string ExtractParameterFromURL(string url, string param, int start_index)
         {
-            // Both checks test param; url is not checked, so a null url throws.
-            if (param.Equals(string.Empty) || param.Equals(string.Empty))
+            // url is not checked, so a null url throws.
+            if (param.Equals(string.Empty))
                 return string.Empty;
 
              // Example: url "x?a=1&b=2", param "b" searches for "b=" and returns "2". A match

@@ -13,8 +13,6 @@ using Thrift.Protocol;
 using Evernote.EDAM.NoteStore;
 using Evernote.EDAM.Type;
 
-using Trace=EasyDocumentCreator.SNS.Logger.LOG;
-
 namespace aldaVel
 {
 	public class snsEvernoteUploader : snsBaseUploader
@@ -330,10 +328,10 @@ namespace aldaVel
 				} catch ( Evernote.EDAM.Error.EDAMNotFoundException notFoundExc ) {
 					m_errorHandler.ReportError( this, notFoundExc.Message);
 					CancelUpload(false);
-					Trace.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), notFoundExc.Message);
+					LOG.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), notFoundExc.Message);
 
 				} catch ( Evernote.EDAM.Error.EDAMUserException userExc ) {
-					Trace.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), userExc.Message);
+					LOG.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), userExc.Message);
 					// A user exception whose message is exactly "Resource.data.size" is reported
 					// as code 413. Every other message is passed through as text.
 					if( userExc.Message.Equals( "Resource.data.size")) {
@@ -429,7 +427,7 @@ namespace aldaVel
 				}
 
 				string navUrl = string.Format( "{0}/Home.action#b={1}&st=p", evernoteHost, m_currentNotebook);
-				Trace.Debug( "{0} navUrl:{1}", GetCompleteFunctionName(MethodInfo.GetCurrentMethod()), navUrl);
+				LOG.Debug( "{0} navUrl:{1}", GetCompleteFunctionName(MethodInfo.GetCurrentMethod()), navUrl);
 				NavigateTo(navUrl);
 			}
 			else
@@ -467,10 +465,10 @@ namespace aldaVel
 				try {
 					context.Value.noteStore.createNote( m_accessToken, context.Value.note);
 				} catch ( Evernote.EDAM.Error.EDAMNotFoundException notFoundExc ) {
-					Trace.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), notFoundExc.Message);
+					LOG.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), notFoundExc.Message);
 					m_errorHandler.ReportError( this, notFoundExc.Message);
 				} catch ( Evernote.EDAM.Error.EDAMUserException userExc ) {
-					Trace.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), userExc.Message);
+					LOG.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), userExc.Message);
 					if( userExc.Message.Equals( "Resource.data.size")) {
 						m_errorHandler.ReportError( this, GalviVoResources.IDS_HTTP_ERROR_413);
 					} else {
@@ -515,7 +513,7 @@ namespace aldaVel
 			}
 			catch( Exception e)
 			{
-				Trace.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), e.Message);
+				LOG.Debug( "{0} Exception:{1}", GetCompleteFunctionName (MethodInfo.GetCurrentMethod ()), e.Message);
 				m_bLoggedIn = false;
 				m_errorHandler.ReportError( this, e);
 			}
@@ -567,7 +565,7 @@ namespace aldaVel
 		}
 
 		private string ExtractParameterFromURL( string url, string param, int start_index) {
-			if( param.Equals(string.Empty) || param.Equals(string.Empty)) {
+			if( param.Equals(string.Empty)) {
 				return string.Empty;
 			}
 

@@ -73,17 +73,17 @@ namespace snsPlugins
         {
             // IndexOf equal to 0 means the URL starts with the callback address, so only the OAuth
             // redirect itself goes to the base handler.
-            int nFeatureLen = sUrl.IndexOf("http://www.docsender.example/edc");
-            EasyDocumentCreator.SNS.Logger.LOG.MethodEntry(GetCompleteFunctionName(System.Reflection.MethodBase.GetCurrentMethod()), "sUrl:{0} index:{1}", sUrl, nFeatureLen);
+            int nIndex = sUrl.IndexOf("http://www.docsender.example/edc");
+            EasyDocumentCreator.SNS.Logger.LOG.MethodEntry(GetCompleteFunctionName(System.Reflection.MethodBase.GetCurrentMethod()), "sUrl:{0} index:{1}", sUrl, nIndex);
 
-            if (nFeatureLen == 0)
+            if (nIndex == 0)
             {
                 base.ProcessAutorizedURL(sUrl);
              }
             else
             {
-                nFeatureLen = sUrl.IndexOf(googlePicasaAlbumsUrl);
-                if (nFeatureLen == 0)
+                nIndex = sUrl.IndexOf(googlePicasaAlbumsUrl);
+                if (nIndex == 0)
                 {
                     if (sUrl.IndexOf(googlePicasaAlbums) >= 0) 
                     { 
@@ -246,8 +246,8 @@ namespace snsPlugins
         }
 
         /// <summary>
-        /// State moves NONE to PROCESSING to LOGGED to LOGOFF, and back to NONE when the login page
-        /// reappears.
+        /// State moves INITIAL to TRIED_IN to LOGGED_ID to LOGGED_OUT, and back to INITIAL when the
+        /// login page reappears.
         /// </summary>
         protected override void ProcessLoggedStateByURL(String urlIncoming)
         {

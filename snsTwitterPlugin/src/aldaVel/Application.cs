@@ -399,7 +399,7 @@ namespace aldaVel
     */
     public class snsTwitterUploader : snsBaseTwitterUploader
     {
-        protected const string twitterUpdateMegiaUrl = "https://api.twitter.com/1.1/statuses/update_with_media.json";
+        protected const string twitterUpdateMediaUrl = "https://api.twitter.com/1.1/statuses/update_with_media.json";
         protected const int twitterMaxFileLimit = 3145000;
 
         public override string GetSNSName()
@@ -464,7 +464,7 @@ namespace aldaVel
             var nonce = oAuth.GenerateNonce();
 
             var signature = oAuth.GenerateSignature(
-                    new Uri(twitterUpdateMegiaUrl)
+                    new Uri(twitterUpdateMediaUrl)
                 , twitConsumerKey
                 , twitConsumerSecret
                 , m_twitAccessToken.Token.ToString()
@@ -526,7 +526,7 @@ namespace aldaVel
             {
                 // WebClient throws here if an earlier async operation on it is still running. The
                 // error is reported and false is returned.
-                m_twitWebClient.UploadDataAsync(new Uri(twitterUpdateMegiaUrl), requestBody);
+                m_twitWebClient.UploadDataAsync(new Uri(twitterUpdateMediaUrl), requestBody);
                 bRet = true;
             }
             catch (Exception ex)

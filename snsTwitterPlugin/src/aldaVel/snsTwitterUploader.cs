@@ -17,7 +17,7 @@ namespace aldaVel
 {
 	public class snsTwitterUploader : snsBaseTwitterUploader
 	{
-		protected const string twitterUpdateMegiaUrl =  "https://api.twitter.com/1.1/statuses/update_with_media.json";
+		protected const string twitterUpdateMediaUrl =  "https://api.twitter.com/1.1/statuses/update_with_media.json";
 
 		protected const int twitterMaxFileLimit = 3145000; //https://dev.twitter.com/rest/reference/post/statuses/update_with_media
 

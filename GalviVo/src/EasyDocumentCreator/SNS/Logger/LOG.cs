@@ -18,7 +18,7 @@ namespace EasyDocumentCreator.SNS.Logger
       public static class LOG
       {
 
-          static readonly log4net.ILog _loggers ;
+          static readonly log4net.ILog _logger ;
           static bool _logInitialized=false;
           static readonly Object _lock = new Object();
 
@@ -60,7 +60,7 @@ namespace EasyDocumentCreator.SNS.Logger
               EnsureInitialized();
               // The logger is named "root", so its levels and appenders come from whatever
               // Log4Net.xml declares under that name.
-              _loggers = LogManager.GetLogger("root");
+              _logger = LogManager.GetLogger("root");
              
           }
 
@@ -83,27 +83,27 @@ namespace EasyDocumentCreator.SNS.Logger
 
           public static void Debug(string message)
           {
-              _loggers.Debug(message);
+              _logger.Debug(message);
           }
 
           public static void Debug(string format, params object[] arguments)
           {
-              _loggers.DebugFormat(format , arguments);
+              _logger.DebugFormat(format , arguments);
           }
 
           public static void Info(string message)
           {
-              _loggers.Info(message);
+              _logger.Info(message);
           }
           //exception logging
           public static void Info(Exception e)
           {
-              _loggers.InfoFormat("Exception : {0}, {1}", e.Source, e.Message);
+              _logger.InfoFormat("Exception : {0}, {1}", e.Source, e.Message);
           }
           //info logging for any method entry points
-          public static void MethodEntry(object OjectOfMethod, string methodName)
+          public static void MethodEntry(object objectOfMethod, string methodName)
           {
-              _loggers.InfoFormat("Start {0} of {1}", methodName, OjectOfMethod.GetType());
+              _logger.InfoFormat("Start {0} of {1}", methodName, objectOfMethod.GetType());
           }
 
           public static void MethodEntry(string methodName, string format, params object[] objects)
@@ -111,74 +111,74 @@ namespace EasyDocumentCreator.SNS.Logger
               // This formats eagerly, even when Info is disabled, and throws FormatException if
               // the placeholders exceed the supplied objects.
               string argspec = string.Format(format, objects);
-              _loggers.InfoFormat("Start {0} with {1}", methodName, argspec);
+              _logger.InfoFormat("Start {0} with {1}", methodName, argspec);
           }
 
           public static void MethodEntry( string methodName)
           {
-              _loggers.InfoFormat("Start {0}", methodName);
+              _logger.InfoFormat("Start {0}", methodName);
           }
           //info logging for any method exit points
-          public static void MethodExit(object OjectOfMethod, string methodName)
+          public static void MethodExit(object objectOfMethod, string methodName)
           {
-              _loggers.InfoFormat("Exit {0} of {1}", methodName, OjectOfMethod.GetType());
+              _logger.InfoFormat("Exit {0} of {1}", methodName, objectOfMethod.GetType());
           }
       
 
           public static void MethodExit(string methodName, string format, params object[] objects)
           {
               string argspec = string.Format(format, objects);
-              _loggers.InfoFormat("Exit {0} with {1}", methodName, argspec);
+              _logger.InfoFormat("Exit {0} with {1}", methodName, argspec);
           }
 
           public static void MethodExit(string methodName)
           {
-              _loggers.InfoFormat("Exit {0}", methodName);
+              _logger.InfoFormat("Exit {0}", methodName);
           }
 
           public static void Info(string format, params object[] arguments)
           {
-              _loggers.InfoFormat(format, arguments);
+              _logger.InfoFormat(format, arguments);
           }
 
           public static void Error(string message)
           {
-              _loggers.Error(message);
+              _logger.Error(message);
           }
 
           public static void Error(string format, params object[] arguments)
           {
-              _loggers.ErrorFormat(format, arguments);
+              _logger.ErrorFormat(format, arguments);
           }
 
           public static void Error(Exception e)
           {
-              _loggers.ErrorFormat("Exception : {0}, {1}\n{2}", e.Source, e.Message, e.StackTrace);
+              _logger.ErrorFormat("Exception : {0}, {1}\n{2}", e.Source, e.Message, e.StackTrace);
           }
 
           public static void Fatal(string message)
           {
-              _loggers.Fatal(message);
+              _logger.Fatal(message);
           }
 
           public static void Fatal(string format, params object[] arguments)
           {
-              _loggers.FatalFormat(format, arguments);
+              _logger.FatalFormat(format, arguments);
           }
 
           public static void Warn(string message)
           {
-              _loggers.Warn(message);
+              _logger.Warn(message);
           }
 
           public static void Warn(Exception e)
           {
-              _loggers.WarnFormat("Exception : {0}, {1}", e.Source, e.Message);
+              _logger.WarnFormat("Exception : {0}, {1}", e.Source, e.Message);
           }
 
           public static void Warn(string format, params object[] arguments)
           {
-              _loggers.WarnFormat(format, arguments);
+              _logger.WarnFormat(format, arguments);
           }
 
           private static void initialize()
