@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using aldaVel;
 using EasyDocumentCreator.SNS.Logger;
 using Microsoft.Win32;
@@ -38,6 +39,24 @@ namespace GalviVo.Tests
             Assert.Equal("en", code);
             Assert.Equal("first\nsecond", LocalString.GetString(900, "none"));
             Assert.Equal("none", LocalString.GetString(901, "none"));
+        }
+
+        [Fact]
+        public void StringsAreFoundWhileAnotherThreadReadsThem()
+        {
+            Session.Installed();
+            int missing = 0;
+            ThreadStart read = () =>
+            {
+                for (int i = 0; i < 300; i++)
+                    try { if (LocalString.GetString(GalviVoResources.IDS_UPLOAD, "") != "Upload") Interlocked.Increment(ref missing); }
+                    catch (NullReferenceException) { Interlocked.Increment(ref missing); }
+            };
+            Thread other = new Thread(read);
+            other.Start();
+            read();
+            other.Join();
+            Assert.Equal(0, missing);
         }
 
         [Fact]

@@ -39,7 +39,6 @@ namespace GalviVo
                 lcm.GetCurrentLanguage(ref m_sLang, regResource);
 
                 m_nRTL = lcm.GetRTL(regResource);
-                regResource.Close();
             }
             #region fill known http errors
             // Only codes with a non-empty localized text are registered; any other code falls back

@@ -75,7 +75,7 @@ namespace GalviVo
                         if (local.Length > 0) {
                             string[] sSubLocalKeys = rkEDCRes.GetSubKeyNames();
                             foreach (string sKey in sSubLocalKeys) {
-                                using (RegistryKey langKey = rkEDCRes.OpenSubKey(sKey))
+                                RegistryKey langKey = rkEDCRes.OpenSubKey(sKey);
                                 // The default value of each language subkey holds its code. A
                                 // subkey with no default value makes ToString throw, which sends
                                 // control to the catch fallback.
@@ -126,7 +126,6 @@ namespace GalviVo
             if (currentLang.Length > 0) {
                 RegistryKey key = rkEDCRes.OpenSubKey(currentLang);
                 nRTL = Convert.ToInt32(key.GetValue(edcRTLValue));
-                key.Close();
             }
             return nRTL;
         }
@@ -147,7 +146,6 @@ namespace GalviVo
             if (m_sLang == null) {
                 rkEDCRes = hklm.OpenSubKey(edcResourceKey);
                 GetCurrentLanguage(ref s_lang, rkEDCRes);
-                rkEDCRes.Close();
             }
             else {
                 s_lang = m_sLang;
@@ -160,7 +158,6 @@ namespace GalviVo
             // key is null and GetValue throws.
             RegistryKey key = hklm.OpenSubKey(s_edcRes);
             object objValue = key.GetValue(s_id);
-            key.Close();
             var sValue = objValue as string;
             if (sValue != null) {
                 s_out = sValue;

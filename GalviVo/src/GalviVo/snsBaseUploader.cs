@@ -202,7 +202,6 @@ namespace GalviVo
             // A missing registry key gives null to GetCurrentLanguage.
             RegistryKey registryKey = baseKey.OpenSubKey(LocalConfigurationManager.edcResourceKey);
             configMgr.GetCurrentLanguage(ref retLocale, registryKey);
-            registryKey.Close();
             return retLocale;
         }
         public string[] signoutStrings = new string[] { "signout", "sign_out", "logout", "log_out", "loggedout", "logged_out" };
