@@ -157,7 +157,7 @@ namespace aldaVel{
                 NavigateTo(sAddress);
 
             }else{
-                navigateTopSignedInURL();
+                navigateToSignedInURL();
             }
 
             LOG.MethodExit(GetCompleteFunctionName(MethodBase.GetCurrentMethod()));
@@ -239,7 +239,7 @@ namespace aldaVel{
                     m_loggingState = snsBaseGoogleUploader.LoginStatus.LOGGED_ID;
                     LOG.Debug("{0} m_loggingState:{1}", GetCompleteFunctionName(MethodBase.GetCurrentMethod()), m_loggingState);
 
-                    navigateTopSignedInURL();
+                    navigateToSignedInURL();
 
                 }else{
                     NavigateToBlank();
@@ -414,7 +414,7 @@ namespace aldaVel{
         /// <summary>
         /// Navigates to the my documents.
         /// </summary>
-        protected virtual void navigateTopSignedInURL(){            
+        protected virtual void navigateToSignedInURL(){            
         }
 
         /// <summary>

@@ -567,7 +567,7 @@ namespace aldaVel
             return;
         }
 
-        protected virtual void navigateTopSignedInURL()
+        protected virtual void navigateToSignedInURL()
         {
             return;
         }

@@ -373,7 +373,7 @@ namespace aldaVel
 
 		#endregion
 
-		protected virtual void  navigateTopSignedInURL()
+		protected virtual void  navigateToSignedInURL()
 		{
 		}
 

@@ -243,9 +243,9 @@ namespace aldaVel
         /// <summary>
         /// After the base navigation the embedded browser is sent to the Drive start page.
         /// </summary>
-        protected override void navigateTopSignedInURL()
+        protected override void navigateToSignedInURL()
         {
-            base.navigateTopSignedInURL();
+            base.navigateToSignedInURL();
             uploadBrowser.Navigate(googleDocs);
         }
     }

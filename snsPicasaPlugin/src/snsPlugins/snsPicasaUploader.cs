@@ -239,7 +239,7 @@ namespace snsPlugins
             return (snsPicasaPlugin.Properties.Resources.sns_logo_picasa_small);
         }
 
-        protected override void navigateTopSignedInURL()
+        protected override void navigateToSignedInURL()
         {
             // Opening the album overview also clears the current album in ProcessAutorizedURL.
             uploadBrowser.Navigate(googlePicasaAlbums);

@@ -188,7 +188,7 @@ namespace aldaVel
                         }
                     }
                     
-                    navigateTopSignedInURL();
+                    navigateToSignedInURL();
                 }
                 else
                 {
@@ -364,7 +364,7 @@ namespace aldaVel
             NavigateTo(twitPostedUrl);
         }
 
-        protected virtual void navigateTopSignedInURL()
+        protected virtual void navigateToSignedInURL()
         {
             //do nothing in base class
         }
@@ -577,7 +577,7 @@ namespace aldaVel
             return uploadImageImpl(s_path, sFileName, image, sContentType);
         }
 
-        protected override void navigateTopSignedInURL()
+        protected override void navigateToSignedInURL()
         {
             var uiStr = String.Format(twitSignedInUrlPattern, m_twitAccessToken.ScreenName.ToString());
             uploadBrowser.Navigate(uiStr);

@@ -120,7 +120,7 @@ namespace aldaVel
 
 					
 
-					navigateTopSignedInURL();
+					navigateToSignedInURL();
 					m_bLoggedIn = true;
 				}
 				else
@@ -171,7 +171,7 @@ namespace aldaVel
 
 			LOG.MethodExit(GetCompleteFunctionName(MethodBase.GetCurrentMethod()));
         }
-		protected virtual void navigateTopSignedInURL()
+		protected virtual void navigateToSignedInURL()
 		{
 		}
 

@@ -110,7 +110,7 @@ namespace aldaVel
 			return uploadImageImpl(s_path, shortFileName, image, sImageContent);
 		}
 
-		protected override void navigateTopSignedInURL()
+		protected override void navigateToSignedInURL()
 		{
 			NavigateTo(twitPostedUrl);
 		}
