@@ -36,7 +36,7 @@ namespace GalviVo.Tests
                 Assert.Equal(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_INVISIBLE, flags);
 
                 Program.QueryStatus(session.Sender, CGalviVo.EDCID_BASE_FUNC2, OLECMDTEXTF.OLECMDTEXTF_STATUS, 8, out flags, out text);
-                Assert.Equal(((char)0x07de).ToString(), text);
+                Assert.Equal(((char)CGalviVo.EDCID_BASE_BACK).ToString(), text);
                 Assert.Equal(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED, flags);
 
                 Assert.Equal(CGalviVo.E_UNEXPECTED, Program.QueryStatus(session.Sender, CGalviVo.EDCID_BASE_FUNC2, 7, 8, out flags, out text));
@@ -63,9 +63,9 @@ namespace GalviVo.Tests
                 Assert.Equal("Upload", value);
 
                 value = "x";
-                session.Sender.Write("base.style", ref value);
+                session.Sender.Write(CGalviVo.EDCPR_BASE_STYLE, ref value);
                 value = null;
-                Assert.Equal(CGalviVo.NOERROR, session.Sender.Read("base.style", ref value, IntPtr.Zero));
+                Assert.Equal(CGalviVo.NOERROR, session.Sender.Read(CGalviVo.EDCPR_BASE_STYLE, ref value, IntPtr.Zero));
                 Assert.Equal("x", value);
                 Assert.Equal(CGalviVo.E_INVALIDARG, session.Sender.Read("base.unknown", ref value, IntPtr.Zero));
                 Assert.Same(session.Sender, session.Bag.Sink);

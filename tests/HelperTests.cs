@@ -18,7 +18,7 @@ namespace GalviVo.Tests
             Session.Installed();
             ErrorHandler handler = new ErrorHandler();
             Assert.Equal("EDC dialog [Unimplemented caller error: ] The image is too large for the service.",
-                Session.Printed(() => handler.ReportError(null, 413)).Trim());
+                Session.Printed(() => handler.ReportError(null, GalviVoResources.IDS_HTTP_ERROR_413)).Trim());
             Assert.Equal("EDC dialog [] Uploading the content failed.",
                 Session.Printed(() => handler.ReportError(null, 404)).Trim());
         }
